@@ -1,0 +1,236 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using Common;
+using Enums;
+using KL;
+using KL_Firmware.Common;
+using static Common.Logger;
+using KL_Firmware.Enums;
+using Modbus.Device;
+
+namespace KL_Firmware.Models
+{
+    public class Updater
+    {
+        public Updater(IModbusSerialMaster modbus, IDevice device, FirmwareMode mode)
+        {
+            Mode = mode;
+            _modbus = modbus;
+            Device = device;
+        }
+
+        public FirmwareMode Mode;
+        private IModbusSerialMaster _modbus;
+        public IDevice Device { get; }
+        public FirmwareVersions ReadFirmwareVersions()
+        {
+            return ReadFirmwareVersions(_modbus, Device.Address, Mode);
+        }
+
+        /// <summary>
+        /// Чтение таблицы версий
+        /// </summary>
+        /// <param name="modbus"></param>
+        /// <param name="address"></param>
+        /// <param name="mode"></param>
+        /// <returns></returns>
+        public static FirmwareVersions ReadFirmwareVersions(IModbusSerialMaster modbus, byte address, FirmwareMode mode)
+        {
+            // 21 registers hold the 42 bytes parsed in KL mode, and 2 registers hold the 4 BKU
+            // bytes.
+            ushort start = (ushort) (mode == FirmwareMode.KL
+                ? FirmwareRegs.VersionTableStart
+                : FirmwareRegs.VersionTableStartBku);
+            ushort count = (ushort) (mode == FirmwareMode.KL ? 21 : 2);
+            // Up to 15 reads are made 300 ms apart, about 4.5 s in all, before the method gives up
+            // and returns null.
+            var attempts = 0;
+            do
+            {
+                (ushort[] regs, ModbusError error) = ModbusHelper.ReadRegisters(
+                    modbus,
+                    address,
+                    start,
+                    count,
+                    false);
+                if (error == ModbusError.Ok)
+                {
+                    return new FirmwareVersions(mode).Parse(regs);
+                }
+
+                attempts++;
+                Thread.Sleep(300);
+            } while (attempts < 15);
+
+            MainLogger.Error("Ошибка чтения имеющихся прошивок");
+            return null;
+        }
+
+        public FirmwareState ReadFirmwareStates(CancellationToken ct)
+        {
+            return ReadFirmwareStates(ct, _modbus, Device.Address, Mode);
+        }
+
+        /// <summary>
+        /// Чтение регистров состояния прошивки
+        /// </summary>
+        /// <param name="ct"></param>
+        /// <param name="modbus"></param>
+        /// <param name="klAddress"></param>
+        /// <param name="mode"></param>
+        /// <returns></returns>
+        public static FirmwareState ReadFirmwareStates(CancellationToken ct, IModbusSerialMaster modbus, byte klAddress,
+            FirmwareMode mode)
+        {
+            var attempts = 0;
+            do
+            {
+                // Cancellation is checked both before the read and after the sleep, so a cancel
+                // returns null without waiting for a full cycle.
+                if (ct.IsCancellationRequested) return null;
+                if (mode == FirmwareMode.BKU)
+                {
+                    (ushort[] regs, ModbusError error) = ModbusHelper.ReadRegisters(
+                        modbus,
+                        klAddress,
+                        31226,
+                        1,
+                        false);
+                    if (error == ModbusError.Ok)
+                    {
+                        return new FirmwareState(mode).Parse(regs);
+                    }
+                }
+                else
+                {
+                    // The KL state table is read as two requests, 64 and 62 registers, covering
+                    // 31100..31225. Both must succeed before they are joined and parsed.
+                    var (regs1, error1) = ModbusHelper.ReadRegisters(
+                        modbus,
+                        klAddress,
+                        31100,
+                        64,
+                        false);
+                    var (regs2, error2) = ModbusHelper.ReadRegisters(
+                        modbus,
+                        klAddress,
+                        31164,
+                        62,
+                        false);
+                    if (error1 == ModbusError.Ok && error2 == ModbusError.Ok)
+                    {
+                        return new FirmwareState(mode).Parse(Bytes.Combine(regs1, regs2));
+                    }
+                }
+
+                attempts++;
+                Thread.Sleep(300);
+                if (ct.IsCancellationRequested) return null;
+            } while (attempts < 15);
+
+            MainLogger.Error("Ошибка чтения состояний для процесса прошивки");
+            return null;
+        }
+
+        /// <summary>
+        /// Создание таблицы, содержащей все адреса, подлежащие прошивке
+        /// </summary>
+        /// <param name="errors">Словарь с адресами и списками типов МА, в адресах которых указаны ошибки
+        /// при чтении таблицы версий.</param>
+        /// <param name="errorsCrc">Словарь с адресами и списками типов МА, в адресах которых указаны ошибки чтения
+        /// контрольной суммы.</param>
+        /// <returns></returns>
+        public FirmwareToUpdate ParseWhatToUpdate(Dictionary<byte, IList<string>> errors,
+            Dictionary<byte, IList<string>> errorsCrc)
+        {
+            errors ??= new Dictionary<byte, IList<string>>();
+            errorsCrc ??= new Dictionary<byte, IList<string>>();
+            if (Mode == FirmwareMode.BKU)
+            {
+                // Only KL mode is supported, so BKU mode stops here before the Device is cast to
+                // Kl.
+                throw new NotImplementedException("Запуск прошивки не поддерживается для режима БКУ");
+            }
+
+            var klAddress = ((Kl) Device).Address;
+            var source = (Kl) Device;
+            var ftu = new FirmwareToUpdate(Mode);
+
+            // A unit is flagged only if it is checked and its type appears in neither the
+            // version-error list nor the CRC-error list for this KL address.
+            if (source.IsChecked)
+            {
+                if (!errors.ContainsKey(klAddress) || !errors[klAddress].Contains("КЛ-И"))
+                {
+                    if (!errorsCrc.ContainsKey(klAddress) || !errorsCrc[klAddress].Contains("КЛ-И"))
+                    {
+                        ftu.KlUpdate = true;
+                    }
+                }
+            }
+
+            if (source.IsLoaderChecked)
+            {
+                if (!errors.ContainsKey(klAddress) || !errors[klAddress].Contains("Загрузчик КЛ"))
+                {
+                    if (!errorsCrc.ContainsKey(klAddress) || !errorsCrc[klAddress].Contains("Загрузчик КЛ"))
+                    {
+                        ftu.KlLoaderUpdate = true;
+                    }
+                }
+            }
+
+            foreach (var addr in source.CheckedMas)
+            {
+                // Errors are matched by MA type rather than by address, so one listed type
+                // excludes every checked MA of that type.
+                if (!errors.ContainsKey(klAddress) || !errors[klAddress].Contains(source.GetMaType(addr)))
+                {
+                    if (!errorsCrc.ContainsKey(klAddress) || !errorsCrc[klAddress].Contains(source.GetMaType(addr)))
+                    {
+                        ftu.MaUpdate[addr] = true;
+                    }
+                }
+            }
+
+            return ftu;
+        }
+
+        public void StartUpdateCommand(bool isParallel)
+        {
+            MainLogger.Information("Команда старта прошивки");
+            // Register 30000 is the command register: 1 starts a sequential update, 2 a parallel
+            // one, and 3 stops.
+            ModbusHelper.WriteRegister(_modbus, Device.Address, 30000,
+                (ushort) (isParallel ? 2 : 1));
+        }
+
+        /// <summary>
+        /// Запись таблицы адресов, подлежащих прошивке
+        /// </summary>
+        /// <param name="data"></param>
+        /// <returns></returns>
+        public bool WriteFirmwareToUpdate(FirmwareToUpdate data)
+        {
+            if (ModbusHelper.WriteRegisters(_modbus, Device.Address, 30135,
+                data.ToRaw()) == ModbusError.Ok)
+            {
+                return true;
+            }
+
+            MainLogger.Error("Ошибка записи таблицы адресов подлежащих прошивке");
+            return false;
+        }
+
+        /// <summary>
+        /// This method is static, so an update can be stopped with only a port and an address,
+        /// without an Updater.
+        /// </summary>
+        public static void StopUpdateCommand(IModbusSerialMaster _modbus, byte klAddress)
+        {
+            MainLogger.Information("Команда остановки прошивки");
+            ModbusHelper.WriteRegister(_modbus, klAddress, 30000, 3);
+        }
+    }
+}
