@@ -11,7 +11,7 @@ namespace Common
         /// With reverse (the default) each register gives its low byte first. For example, 0x1234
         /// becomes 34 12.
         /// </summary>
-        public static List<byte> GetBytes(ushort[] KLState, bool reverse = true)
+        public static List<byte> GetBytes(this ushort[] KLState, bool reverse = true)
         {
             var result = new List<byte>();
             foreach (var t in KLState)
@@ -54,7 +54,7 @@ namespace Common
             return result;
         }
 
-        public static byte GetHalfByte(byte t, Bit position)
+        public static byte GetHalfByte(this byte t, Bit position)
         {
             switch (position)
             {
@@ -105,7 +105,7 @@ namespace Common
         /// Packs bits LSB-first, 16 per register. A trailing partial word that is all zero is
         /// dropped, so the output length can be shorter than ceil(count/16).
         /// </summary>
-        public static ushort[] BitsToUshorts(List<bool> bits)
+        public static ushort[] BitsToUshorts(this List<bool> bits)
         {
             var result = new List<ushort>();
             ushort value = 0;

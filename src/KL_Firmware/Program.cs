@@ -21,7 +21,9 @@ namespace KL_Firmware
             try
             {
                 Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+#if NETCOREAPP
                 Application.SetHighDpiMode(HighDpiMode.SystemAware);
+#endif
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
                 Application.Run(new MainWindow());

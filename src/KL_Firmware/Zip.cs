@@ -84,7 +84,7 @@ namespace KL_Firmware
 
         private ushort BAToUInt16(params byte[] bytes)
         {
-            return BitConverter.ToUInt16(bytes);
+            return BitConverter.ToUInt16(bytes, 0);
         }
 
         private List<byte> OpenBinFile(string name)
@@ -155,7 +155,7 @@ namespace KL_Firmware
 
             _pathToNewFolder = (idx == 0) ? Filename : Filename.Substring(0, idx);
             _pathToNewFolder += "\\DecompressedFirmware";
-            ZipFile.ExtractToDirectory(Filename, _pathToNewFolder, Encoding.GetEncoding(1251), true);
+            ZipFile.ExtractToDirectory(Filename, _pathToNewFolder, Encoding.GetEncoding(1251));
 
             GetFilesInfo();
             Directory.Delete(_pathToNewFolder, true);

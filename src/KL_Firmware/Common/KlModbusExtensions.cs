@@ -1,4 +1,4 @@
-using Common.Logger;
+using static Common.Logger;
 using Enums;
 using Modbus.Device;
 

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Common;
-using Common.Logger;
+using static Common.Logger;
 using Enums;
 using Modbus;
 using Modbus.Device;

@@ -54,8 +54,8 @@ namespace KL_Firmware.Models
                 BkuState = (FirmwareStateEnum) raw[0];
                 // The second byte packs progress in the high nibble and loader state in the low
                 // nibble, so progress is limited to 0..15.
-                var bkuProgress = raw[1].GetHalfByte(Bit.high);
-                var bkuLoaderState = raw[1].GetHalfByte(Bit.low);
+                var bkuProgress = raw[1].GetHalfByte(Bit.HIGH);
+                var bkuLoaderState = raw[1].GetHalfByte(Bit.LOW);
                 BkuLoaderState = ((FirmwareStateEnum) bkuLoaderState, (int) bkuProgress);
                 return this;
             }
@@ -71,14 +71,14 @@ namespace KL_Firmware.Models
                 }
                 else if (i == raw.Count - 1)
                 {
-                    var ai = raw[i].GetHalfByte(Bit.high);
-                    var ti = raw[i].GetHalfByte(Bit.low);
+                    var ai = raw[i].GetHalfByte(Bit.HIGH);
+                    var ti = raw[i].GetHalfByte(Bit.LOW);
                     KlLoaderState = ((FirmwareStateEnum) ti, (int) ai);
                 }
                 else
                 {
-                    var ai = raw[i].GetHalfByte(Bit.high);
-                    var ti = raw[i].GetHalfByte(Bit.low);
+                    var ai = raw[i].GetHalfByte(Bit.HIGH);
+                    var ti = raw[i].GetHalfByte(Bit.LOW);
                     // The high nibble is progress and the low nibble is state; a repeated parse
                     // overwrites keys rather than adding new ones.
                     MaStates[i] = ((FirmwareStateEnum) ti, (int) ai);
@@ -132,7 +132,7 @@ namespace KL_Firmware.Models
         public int GetRemainingSteps()
         {
             var totalSteps = 0;
-            foreach ((var _, (FirmwareStateEnum State, int PatchProgress) value) in MaStates)
+            foreach (var value in MaStates.Values)
             {
                 FirmwareStateEnum state = value.State;
                 int progress = value.PatchProgress;

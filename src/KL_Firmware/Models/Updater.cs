@@ -54,7 +54,7 @@ namespace KL_Firmware.Models
                     start,
                     count,
                     false);
-                if (error == ModbusError.Ok)
+                if (error == ModbusError.None)
                 {
                     return new FirmwareVersions(mode).Parse(regs);
                 }
@@ -97,7 +97,7 @@ namespace KL_Firmware.Models
                         31226,
                         1,
                         false);
-                    if (error == ModbusError.Ok)
+                    if (error == ModbusError.None)
                     {
                         return new FirmwareState(mode).Parse(regs);
                     }
@@ -118,7 +118,7 @@ namespace KL_Firmware.Models
                         31164,
                         62,
                         false);
-                    if (error1 == ModbusError.Ok && error2 == ModbusError.Ok)
+                    if (error1 == ModbusError.None && error2 == ModbusError.None)
                     {
                         return new FirmwareState(mode).Parse(Bytes.Combine(regs1, regs2));
                     }
@@ -214,7 +214,7 @@ namespace KL_Firmware.Models
         public bool WriteFirmwareToUpdate(FirmwareToUpdate data)
         {
             if (ModbusHelper.WriteRegisters(_modbus, Device.Address, 30135,
-                data.ToRaw()) == ModbusError.Ok)
+                data.ToRaw()) == ModbusError.None)
             {
                 return true;
             }
