@@ -21,6 +21,7 @@ namespace KL_Firmware
         private SerialPort _port;
         private ModbusSerialMaster _modbus;
         private List<IDevice> _devices = new List<IDevice>();
+        private Zip _zip;
 
         private int _rxCount;
         private int _txCount;
@@ -181,6 +182,38 @@ namespace KL_Firmware
             }
         }
 
+        private void OpenArchiveButton_Click(object sender, EventArgs e)
+        {
+            using (var dialog = new OpenFileDialog {Filter = "Архив прошивок (*.zip)|*.zip|Все файлы (*.*)|*.*"})
+            {
+                if (dialog.ShowDialog(this) != DialogResult.OK) return;
+
+                try
+                {
+                    var zip = new Zip(dialog.FileName);
+                    zip.Decompress();
+                    _zip = zip;
+                }
+                catch (Exception ex)
+                {
+                    MainLogger.Error($"Не удалось открыть архив {dialog.FileName}: {ex.Message}");
+                    MessageBox.Show(ex.Message, "Ошибка открытия архива");
+                    return;
+                }
+
+                MainLogger.Information($"Открыт архив {dialog.FileName}");
+                archiveListView.Items.Clear();
+                var descriptions = _zip.GetDescription();
+                foreach (var type in Zip.Devices.Where(_zip.ContainsFirmware).Concat(
+                             descriptions.ContainsKey(Zip.LibraryStringType) ? new[] {Zip.LibraryStringType} : new string[0]))
+                {
+                    var text = descriptions.TryGetValue(type, out var description) ? description.Item2 : "";
+                    archiveListView.Items.Add(new ListViewItem(new[]
+                        {type, _zip.GetVersion(type).ToString(), text.Replace("\r", "").Replace("\n", " ")}));
+                }
+            }
+        }
+
         private void LegendButton_Click(object sender, EventArgs e)
         {
             new LegendWindow().Show(this);
@@ -223,6 +256,11 @@ namespace KL_Firmware
             this.maxAddressNumeric = new System.Windows.Forms.NumericUpDown();
             this.searchButton = new System.Windows.Forms.Button();
             this.legendButton = new System.Windows.Forms.Button();
+            this.openArchiveButton = new System.Windows.Forms.Button();
+            this.archiveListView = new KL_Firmware.Controls.ListViewNf();
+            this.archiveTypeColumn = new System.Windows.Forms.ColumnHeader();
+            this.archiveVersionColumn = new System.Windows.Forms.ColumnHeader();
+            this.archiveDescriptionColumn = new System.Windows.Forms.ColumnHeader();
             this.devicesTreeView = new KL_Firmware.Controls.TreeViewScroll();
             this.progressBar = new KL_Firmware.Controls.InfoProgressBar();
             this.rxLabel = new System.Windows.Forms.Label();
@@ -294,13 +332,51 @@ namespace KL_Firmware
             this.legendButton.Text = "Легенда";
             this.legendButton.Click += new System.EventHandler(this.LegendButton_Click);
             // 
+            // openArchiveButton
+            // 
+            this.openArchiveButton.Location = new System.Drawing.Point(12, 43);
+            this.openArchiveButton.Name = "openArchiveButton";
+            this.openArchiveButton.Size = new System.Drawing.Size(110, 23);
+            this.openArchiveButton.TabIndex = 10;
+            this.openArchiveButton.Text = "Открыть архив";
+            this.openArchiveButton.Click += new System.EventHandler(this.OpenArchiveButton_Click);
+            // 
+            // archiveListView
+            // 
+            this.archiveListView.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left)));
+            this.archiveListView.Columns.AddRange(new System.Windows.Forms.ColumnHeader[] {
+            this.archiveTypeColumn,
+            this.archiveVersionColumn,
+            this.archiveDescriptionColumn});
+            this.archiveListView.FullRowSelect = true;
+            this.archiveListView.Location = new System.Drawing.Point(12, 362);
+            this.archiveListView.Name = "archiveListView";
+            this.archiveListView.Size = new System.Drawing.Size(330, 184);
+            this.archiveListView.TabIndex = 21;
+            this.archiveListView.View = System.Windows.Forms.View.Details;
+            // 
+            // archiveTypeColumn
+            // 
+            this.archiveTypeColumn.Text = "Тип";
+            this.archiveTypeColumn.Width = 100;
+            // 
+            // archiveVersionColumn
+            // 
+            this.archiveVersionColumn.Text = "Версия";
+            this.archiveVersionColumn.Width = 55;
+            // 
+            // archiveDescriptionColumn
+            // 
+            this.archiveDescriptionColumn.Text = "Описание";
+            this.archiveDescriptionColumn.Width = 170;
+            // 
             // devicesTreeView
             // 
             this.devicesTreeView.Anchor = ((System.Windows.Forms.AnchorStyles)(((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom) | System.Windows.Forms.AnchorStyles.Left)));
             this.devicesTreeView.CheckBoxes = true;
             this.devicesTreeView.Location = new System.Drawing.Point(12, 76);
             this.devicesTreeView.Name = "devicesTreeView";
-            this.devicesTreeView.Size = new System.Drawing.Size(260, 470);
+            this.devicesTreeView.Size = new System.Drawing.Size(330, 280);
             this.devicesTreeView.TabIndex = 20;
             this.devicesTreeView.AfterCheck += new System.Windows.Forms.TreeViewEventHandler(this.DevicesTreeView_AfterCheck);
             // 
@@ -351,6 +427,8 @@ namespace KL_Firmware
             this.Controls.Add(this.maxAddressNumeric);
             this.Controls.Add(this.searchButton);
             this.Controls.Add(this.legendButton);
+            this.Controls.Add(this.openArchiveButton);
+            this.Controls.Add(this.archiveListView);
             this.Controls.Add(this.devicesTreeView);
             this.Controls.Add(this.progressBar);
             this.Controls.Add(this.rxLabel);
@@ -372,6 +450,11 @@ namespace KL_Firmware
         private System.Windows.Forms.NumericUpDown maxAddressNumeric;
         private System.Windows.Forms.Button searchButton;
         private System.Windows.Forms.Button legendButton;
+        private System.Windows.Forms.Button openArchiveButton;
+        private KL_Firmware.Controls.ListViewNf archiveListView;
+        private System.Windows.Forms.ColumnHeader archiveTypeColumn;
+        private System.Windows.Forms.ColumnHeader archiveVersionColumn;
+        private System.Windows.Forms.ColumnHeader archiveDescriptionColumn;
         private KL_Firmware.Controls.TreeViewScroll devicesTreeView;
         private KL_Firmware.Controls.InfoProgressBar progressBar;
         private System.Windows.Forms.Label rxLabel;

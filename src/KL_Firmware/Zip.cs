@@ -42,6 +42,8 @@ namespace KL_Firmware
             "БКУ"
         };
 
+        public static IReadOnlyList<string> Devices => _devices;
+
         private string _pathToNewFolder;
         private readonly Dictionary<string, (string, string)> _filesInfo;
         private readonly Dictionary<string, byte[]> _filesFirware;
@@ -66,7 +68,7 @@ namespace KL_Firmware
             int idx = 0;
             for (int i = 0; i < name.Length; i++)
             {
-                idx = name.IndexOf("\\", i, StringComparison.Ordinal);
+                idx = name.IndexOf(Path.DirectorySeparatorChar, i);
                 if (idx != -1)
                 {
                     i = idx;
@@ -154,7 +156,7 @@ namespace KL_Firmware
             int idx = FindIndex(Filename);
 
             _pathToNewFolder = (idx == 0) ? Filename : Filename.Substring(0, idx);
-            _pathToNewFolder += "\\DecompressedFirmware";
+            _pathToNewFolder += Path.DirectorySeparatorChar + "DecompressedFirmware";
             ZipFile.ExtractToDirectory(Filename, _pathToNewFolder, Encoding.GetEncoding(1251));
 
             GetFilesInfo();

@@ -1,0 +1,44 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Text;
+
+namespace KL_Firmware.Tests
+{
+    /// <summary>
+    /// Makes a firmware archive as design.md describes it, entry names in cp1251.
+    /// </summary>
+    public static class Archive
+    {
+        public static string Make(params (string Name, byte[] Data)[] entries)
+        {
+            var folder = Path.Combine(Path.GetTempPath(), $"kl_zip_{Guid.NewGuid():N}");
+            Directory.CreateDirectory(folder);
+            var path = Path.Combine(folder, "firmware.zip");
+            using (var archive = new ZipArchive(File.Create(path), ZipArchiveMode.Create, false, Encoding.GetEncoding(1251)))
+            {
+                foreach (var (name, data) in entries)
+                {
+                    using (var stream = archive.CreateEntry(name).Open())
+                    {
+                        stream.Write(data, 0, data.Length);
+                    }
+                }
+            }
+
+            return path;
+        }
+
+        public static byte[] Text(string text) => Encoding.UTF8.GetBytes(text);
+
+        /// <summary>
+        /// An image of the given length with the two trailing bytes that Zip drops.
+        /// </summary>
+        public static byte[] Image(int length, byte seed)
+        {
+            var image = new byte[length + 2];
+            for (var i = 0; i < image.Length; i++) image[i] = (byte) (seed + i * 7);
+            return image;
+        }
+    }
+}
