@@ -178,14 +178,14 @@ namespace Common
         }
 
         /// <summary>
-        /// Bytes are read little-endian in pairs: data[i] is the low byte. An odd length throws on
-        /// data[i + 1] before the padding branch below can run.
+        /// Bytes are read little-endian in pairs: data[i] is the low byte. With an odd length the
+        /// last byte goes alone into the low byte of the last register.
         /// </summary>
         public static ushort[] BytesToUshorts(byte[] data)
         {
             var result = new List<ushort>();
 
-            for (var i = 0; i < data.Length; i += 2)
+            for (var i = 0; i < data.Length - 1; i += 2)
             {
                 result.Add(TwoBytesToUshort(data[i + 1], data[i]));
             }

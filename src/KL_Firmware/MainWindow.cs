@@ -7,6 +7,7 @@ using System.Windows.Forms;
 using Common;
 using KL;
 using KL_Firmware.Common;
+using KL_Firmware.Enums;
 using KL_Firmware.Models;
 using Modbus.Device;
 using static Common.Logger;
@@ -61,7 +62,7 @@ namespace KL_Firmware
                 _modbus = null;
                 connectButton.Text = "Подключить";
                 portComboBox.Enabled = refreshPortsButton.Enabled = true;
-                searchButton.Enabled = false;
+                searchButton.Enabled = patchButton.Enabled = false;
                 MainLogger.Information("Порт закрыт");
                 return;
             }
@@ -89,14 +90,14 @@ namespace KL_Firmware
             MainLogger.Information($"Порт {port.Name} открыт");
             connectButton.Text = "Отключить";
             portComboBox.Enabled = refreshPortsButton.Enabled = false;
-            searchButton.Enabled = true;
+            searchButton.Enabled = patchButton.Enabled = true;
         }
 
         private async void SearchButton_Click(object sender, EventArgs e)
         {
             var count = (int) maxAddressNumeric.Value;
             var modbus = _modbus;
-            connectButton.Enabled = searchButton.Enabled = false;
+            connectButton.Enabled = searchButton.Enabled = patchButton.Enabled = false;
             progressBar.Maximum = count;
             progressBar.Value = 0;
             devicesTreeView.Nodes.Clear();
@@ -127,7 +128,7 @@ namespace KL_Firmware
             });
 
             FillTree();
-            connectButton.Enabled = searchButton.Enabled = true;
+            connectButton.Enabled = searchButton.Enabled = patchButton.Enabled = true;
         }
 
         private void FillTree()
@@ -214,6 +215,56 @@ namespace KL_Firmware
             }
         }
 
+        private async void PatchButton_Click(object sender, EventArgs e)
+        {
+            if (_zip == null)
+            {
+                MessageBox.Show("Откройте архив с прошивками", "Прошивка");
+                return;
+            }
+
+            var kls = _devices.OfType<Kl>().Where(kl => kl.IsChecked || kl.IsLoaderChecked || kl.CheckedMas.Count > 0).ToList();
+            if (kls.Count == 0)
+            {
+                MessageBox.Show("Отметьте устройства для прошивки", "Прошивка");
+                return;
+            }
+
+            var uploader = new Uploader(_modbus, _zip) {ErrorChoice = AskErrorChoice};
+            uploader.Progress += Uploader_Progress;
+            var errors = new Dictionary<byte, IList<string>>();
+            var errorsCrc = new Dictionary<byte, IList<string>>();
+            connectButton.Enabled = searchButton.Enabled = patchButton.Enabled = openArchiveButton.Enabled = false;
+            progressBar.Maximum = 100;
+
+            var result = await Task.Run(() => uploader.Upload(kls, errors, errorsCrc));
+
+            MainLogger.Information($"Загрузка прошивок завершена: {result}");
+            progressBar.SetText(result == SendDialogResult.Cancel ? "Загрузка отменена" : "Загрузка завершена");
+            progressBar.Invalidate();
+            connectButton.Enabled = searchButton.Enabled = patchButton.Enabled = openArchiveButton.Enabled = true;
+        }
+
+        private void Uploader_Progress(object sender, UploadProgressEventArgs e)
+        {
+            InvokeHelper.ConditionalInvoke(this, progressBar, () =>
+            {
+                progressBar.Value = (int) e.Percent;
+                progressBar.SetText(e.Details);
+                progressBar.Invalidate();
+            });
+        }
+
+        private SendDialogResult AskErrorChoice(MaSendState state, string message)
+        {
+            var result = DialogResult.Abort;
+            InvokeHelper.ConditionalInvoke(this, progressBar, () => result = MessageBox.Show(this, message,
+                "Ошибка загрузки прошивки", MessageBoxButtons.AbortRetryIgnore, MessageBoxIcon.Error));
+            return result == DialogResult.Retry ? SendDialogResult.Retry
+                : result == DialogResult.Ignore ? SendDialogResult.Ignore
+                : SendDialogResult.Cancel;
+        }
+
         private void LegendButton_Click(object sender, EventArgs e)
         {
             new LegendWindow().Show(this);
@@ -257,6 +308,7 @@ namespace KL_Firmware
             this.searchButton = new System.Windows.Forms.Button();
             this.legendButton = new System.Windows.Forms.Button();
             this.openArchiveButton = new System.Windows.Forms.Button();
+            this.patchButton = new System.Windows.Forms.Button();
             this.archiveListView = new KL_Firmware.Controls.ListViewNf();
             this.archiveTypeColumn = new System.Windows.Forms.ColumnHeader();
             this.archiveVersionColumn = new System.Windows.Forms.ColumnHeader();
@@ -340,6 +392,16 @@ namespace KL_Firmware
             this.openArchiveButton.TabIndex = 10;
             this.openArchiveButton.Text = "Открыть архив";
             this.openArchiveButton.Click += new System.EventHandler(this.OpenArchiveButton_Click);
+            // 
+            // patchButton
+            // 
+            this.patchButton.Enabled = false;
+            this.patchButton.Location = new System.Drawing.Point(128, 43);
+            this.patchButton.Name = "patchButton";
+            this.patchButton.Size = new System.Drawing.Size(90, 23);
+            this.patchButton.TabIndex = 11;
+            this.patchButton.Text = "Прошить";
+            this.patchButton.Click += new System.EventHandler(this.PatchButton_Click);
             // 
             // archiveListView
             // 
@@ -428,6 +490,7 @@ namespace KL_Firmware
             this.Controls.Add(this.searchButton);
             this.Controls.Add(this.legendButton);
             this.Controls.Add(this.openArchiveButton);
+            this.Controls.Add(this.patchButton);
             this.Controls.Add(this.archiveListView);
             this.Controls.Add(this.devicesTreeView);
             this.Controls.Add(this.progressBar);
@@ -451,6 +514,7 @@ namespace KL_Firmware
         private System.Windows.Forms.Button searchButton;
         private System.Windows.Forms.Button legendButton;
         private System.Windows.Forms.Button openArchiveButton;
+        private System.Windows.Forms.Button patchButton;
         private KL_Firmware.Controls.ListViewNf archiveListView;
         private System.Windows.Forms.ColumnHeader archiveTypeColumn;
         private System.Windows.Forms.ColumnHeader archiveVersionColumn;

@@ -16,7 +16,8 @@ namespace KL_Firmware.Tests
             Assert.Equal(new byte[] {4, 3, 2, 1}, Bytes.GetHalfBytes(new ushort[] {0x1234}));
             Assert.Equal(3, ((byte) 0xA3).GetHalfByte(Bit.LOW));
             Assert.Equal(10, ((byte) 0xA3).GetHalfByte(Bit.HIGH));
-            Assert.Equal(new ushort[] {0x1234, 0x0056}, Bytes.BytesToUshorts(new byte[] {0x34, 0x12, 0x56, 0x00}));
+            Assert.Equal(new ushort[] {0x1234, 0x0056}, Bytes.BytesToUshorts(new byte[] {0x34, 0x12, 0x56}));
+            Assert.Equal(new ushort[] {0x0078}, Bytes.BytesToUshorts(new byte[] {0x78}));
             Assert.Equal(new ushort[] {0x0001, 0x0002}, Bytes.IntToUshorts(0x00010002));
             Assert.Equal(new ushort[] {0x8001}, new List<bool> {true, false, false, false, false, false, false, false,
                 false, false, false, false, false, false, false, true}.BitsToUshorts());
