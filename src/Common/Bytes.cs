@@ -102,8 +102,8 @@ namespace Common
         }
 
         /// <summary>
-        /// Packs bits LSB-first, 16 per register. A trailing partial word that is all zero is
-        /// dropped, so the output length can be shorter than ceil(count/16).
+        /// Packs bits LSB-first, 16 per register. A trailing partial word is kept even when it is
+        /// all zero, so the output length is always ceil(count/16).
         /// </summary>
         public static ushort[] BitsToUshorts(this List<bool> bits)
         {
@@ -120,7 +120,7 @@ namespace Common
                 }
             }
 
-            if (value != 0)
+            if (bits.Count % 16 != 0)
             {
                 result.Add(value);
             }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO.Ports;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Common;
@@ -23,6 +24,13 @@ namespace KL_Firmware
         private ModbusSerialMaster _modbus;
         private List<IDevice> _devices = new List<IDevice>();
         private Zip _zip;
+        private readonly ListViewColumnSorter _sorter = new ListViewColumnSorter();
+
+        private readonly Dictionary<byte, CancellationTokenSource> _running = new Dictionary<byte, CancellationTokenSource>();
+        private readonly Dictionary<byte, FirmwareVersions> _versions = new Dictionary<byte, FirmwareVersions>();
+        private readonly Dictionary<byte, FirmwareState> _states = new Dictionary<byte, FirmwareState>();
+        private readonly Dictionary<byte, int> _startSteps = new Dictionary<byte, int>();
+        private readonly Dictionary<byte, TimeSpan?> _timeLeft = new Dictionary<byte, TimeSpan?>();
 
         private int _rxCount;
         private int _txCount;
@@ -38,6 +46,7 @@ namespace KL_Firmware
             ModbusHelper.ErrorCallback = (sender, e) => InvokeHelper.ConditionalInvoke(this, errorLabel,
                 () => errorLabel.Text = $"Ошибка: {e.Error} (адрес {e.Address})");
 
+            uaTableListView.ListViewItemSorter = _sorter;
             RefreshPorts();
         }
 
@@ -108,7 +117,12 @@ namespace KL_Firmware
                 for (var address = 1; address <= count; address++)
                 {
                     var device = CommonFunctions.FindDevice(modbus, (byte) address);
-                    (device as Kl)?.ReadMas(modbus);
+                    if (device is Kl kl)
+                    {
+                        kl.ReadMas(modbus);
+                        ReadVersions(kl);
+                    }
+
                     if (device != null)
                     {
                         MainLogger.Information($"Найдено устройство типа {device.Type} с адресом {address}");
@@ -128,6 +142,7 @@ namespace KL_Firmware
             });
 
             FillTree();
+            RefreshView();
             connectButton.Enabled = searchButton.Enabled = patchButton.Enabled = true;
         }
 
@@ -217,32 +232,202 @@ namespace KL_Firmware
 
         private async void PatchButton_Click(object sender, EventArgs e)
         {
+            await PatchAsync(_devices.Where(device => device.IsChecked || device.IsLoaderChecked ||
+                                                      device is Kl kl && kl.CheckedMas.Count > 0).ToList());
+        }
+
+        /// <summary>
+        /// Загрузка прошивок из архива в отмеченные КЛ, затем их прошивка до конца
+        /// </summary>
+        private async Task PatchAsync(List<IDevice> devices)
+        {
+            if (_running.Count > 0) return;
             if (_zip == null)
             {
                 MessageBox.Show("Откройте архив с прошивками", "Прошивка");
                 return;
             }
 
-            var kls = _devices.OfType<Kl>().Where(kl => kl.IsChecked || kl.IsLoaderChecked || kl.CheckedMas.Count > 0).ToList();
-            if (kls.Count == 0)
+            if (devices.Count == 0)
             {
                 MessageBox.Show("Отметьте устройства для прошивки", "Прошивка");
                 return;
             }
 
+            foreach (var bku in devices.OfType<Bku>())
+            {
+                await RefuseBkuAsync(bku);
+            }
+
+            var kls = devices.OfType<Kl>().ToList();
+            if (kls.Count == 0) return;
+
             var uploader = new Uploader(_modbus, _zip) {ErrorChoice = AskErrorChoice};
             uploader.Progress += Uploader_Progress;
             var errors = new Dictionary<byte, IList<string>>();
             var errorsCrc = new Dictionary<byte, IList<string>>();
-            connectButton.Enabled = searchButton.Enabled = patchButton.Enabled = openArchiveButton.Enabled = false;
+            foreach (var kl in kls)
+            {
+                _running[kl.Address] = new CancellationTokenSource();
+                _startSteps.Remove(kl.Address);
+            }
+
+            SetBusy(true);
             progressBar.Maximum = 100;
 
             var result = await Task.Run(() => uploader.Upload(kls, errors, errorsCrc));
 
             MainLogger.Information($"Загрузка прошивок завершена: {result}");
-            progressBar.SetText(result == SendDialogResult.Cancel ? "Загрузка отменена" : "Загрузка завершена");
+            if (result != SendDialogResult.Cancel)
+            {
+                var parallel = parallelCheckBox.Checked;
+                await Task.WhenAll(kls.Select(kl => Task.Run(() =>
+                {
+                    ReadVersions(kl);
+                    new Updater(_modbus, kl, FirmwareMode.KL).Run(errors, errorsCrc, parallel, _running[kl.Address].Token,
+                        (state, timeLeft) => ShowState(kl, state, timeLeft));
+                })));
+            }
+
+            progressBar.SetText(result == SendDialogResult.Cancel ? "Загрузка отменена" : "Прошивка завершена");
             progressBar.Invalidate();
-            connectButton.Enabled = searchButton.Enabled = patchButton.Enabled = openArchiveButton.Enabled = true;
+            _running.Clear();
+            SetBusy(false);
+        }
+
+        private void SetBusy(bool busy)
+        {
+            connectButton.Enabled = searchButton.Enabled = patchButton.Enabled = openArchiveButton.Enabled = !busy;
+            stopButton.Enabled = busy;
+        }
+
+        private async Task RefuseBkuAsync(Bku bku)
+        {
+            var updater = new Updater(_modbus, bku, FirmwareMode.BKU);
+            var (versions, state) = await Task.Run(() => (updater.ReadFirmwareVersions(), updater.ReadFirmwareStates(CancellationToken.None)));
+            var node = devicesTreeView.Nodes.Cast<TreeNode>().First(n => n.Tag == bku);
+            if (versions != null && state != null)
+            {
+                node.Text = $"БКУ {bku.Address}: версия {versions.BkuVersion.Version} ({FirmwareStateDictionary.GetState(state.BkuState)}), " +
+                            $"загрузчик {versions.BkuLoaderVersion.Version} ({FirmwareStateDictionary.GetState(state.BkuLoaderState.State)})";
+            }
+
+            try
+            {
+                updater.ParseWhatToUpdate(null, null);
+            }
+            catch (NotImplementedException ex)
+            {
+                MainLogger.Warning($"БКУ {bku.Address}: {ex.Message}");
+                MessageBox.Show(ex.Message, $"БКУ {bku.Address}");
+            }
+        }
+
+        private async void StopButton_Click(object sender, EventArgs e)
+        {
+            await Task.WhenAll(_running.Select(pair => Task.Run(() =>
+            {
+                Updater.StopUpdateCommand(_modbus, pair.Key);
+                pair.Value.Cancel();
+            })));
+        }
+
+        private void ReadVersions(Kl kl)
+        {
+            var versions = Updater.ReadFirmwareVersions(_modbus, kl.Address, FirmwareMode.KL);
+            InvokeHelper.ConditionalInvoke(this, progressBar, () => _versions[kl.Address] = versions);
+        }
+
+        private void ShowState(Kl kl, FirmwareState state, TimeSpan? timeLeft)
+        {
+            InvokeHelper.ConditionalInvoke(this, progressBar, () =>
+            {
+                if (!_startSteps.ContainsKey(kl.Address)) _startSteps[kl.Address] = Math.Max(1, state.GetRemainingSteps());
+                _states[kl.Address] = state;
+                _timeLeft[kl.Address] = timeLeft;
+                RefreshView();
+            });
+        }
+
+        private Kl SelectedKl
+        {
+            get
+            {
+                var node = devicesTreeView.SelectedNode;
+                while (node?.Parent != null) node = node.Parent;
+                return node?.Tag as Kl ?? _devices.OfType<Kl>().FirstOrDefault();
+            }
+        }
+
+        /// <summary>
+        /// Состояние, прогресс и таблица УА выбранного КЛ
+        /// </summary>
+        private void RefreshView()
+        {
+            var kl = SelectedKl;
+            if (kl == null) return;
+
+            _versions.TryGetValue(kl.Address, out var versions);
+            _states.TryGetValue(kl.Address, out var state);
+            if (state != null)
+            {
+                var ui = new FirmwareStateUi(state);
+                stateLabel.Text = $"КЛ {kl.Address}. {ui.KlState}. МА: успешно {ui.PatchedSuccessfully}, с ошибкой {ui.PatchedWithError}, " +
+                                  $"в процессе {ui.PatchingInProgress}, в очереди {ui.NotYetPatched}";
+                stateLabel.ForeColor = ui.KlStateColor;
+                if (_startSteps.TryGetValue(kl.Address, out var steps))
+                {
+                    progressBar.Maximum = steps;
+                    progressBar.Value = Math.Max(0, steps - state.GetRemainingSteps());
+                    progressBar.SetText($"КЛ {kl.Address}: осталось {_timeLeft[kl.Address]?.ToString(@"mm\:ss") ?? "-"}");
+                    progressBar.Invalidate();
+                }
+            }
+
+            uaTableListView.BeginUpdate();
+            uaTableListView.Items.Clear();
+            AddUaRow("", CommonTypes.KlCommonType, versions?.KlVersion, state?.KlState, null);
+            AddUaRow("", CommonTypes.LoaderCommonType, versions?.MaVersions[CommonTypes.LoaderCommonType],
+                state?.KlLoaderState.State, state?.KlLoaderState.PatchProgress);
+            foreach (var address in kl.PresentMas)
+            {
+                var type = kl.GetMaType(address);
+                (FirmwareStateEnum State, int PatchProgress)? ma = null;
+                if (state != null && state.MaStates.TryGetValue(address, out var value)) ma = value;
+                AddUaRow(address.ToString(), type, versions != null && versions.MaVersions.TryGetValue(type, out var version) ? version : ((int, bool)?) null,
+                    ma?.State, ma?.PatchProgress);
+            }
+
+            uaTableListView.EndUpdate();
+        }
+
+        private void AddUaRow(string address, string type, (int Version, bool IsValid)? version, FirmwareStateEnum? state, int? progress)
+        {
+            var item = new ListViewItem(new[]
+            {
+                address, type,
+                version == null ? "" : version.Value.IsValid ? version.Value.Version.ToString() : $"{version.Value.Version} (нет)",
+                _zip != null && _zip.ContainsFirmware(type) ? _zip.GetVersion(type).ToString() : "",
+                state == null ? "" : FirmwareStateDictionary.GetState(state.Value),
+                progress == null ? "" : $"{progress * 10}%"
+            });
+            if (state != null) item.ForeColor = FirmwareStateDictionary.GetStateColor(state.Value);
+            uaTableListView.Items.Add(item);
+        }
+
+        private void UaTableListView_ColumnClick(object sender, ColumnClickEventArgs e)
+        {
+            if (e.Column == _sorter.SortColumn)
+            {
+                _sorter.Order = _sorter.Order == SortOrder.Ascending ? SortOrder.Descending : SortOrder.Ascending;
+            }
+            else
+            {
+                _sorter.SortColumn = e.Column;
+                _sorter.Order = SortOrder.Ascending;
+            }
+
+            uaTableListView.Sort();
         }
 
         private void Uploader_Progress(object sender, UploadProgressEventArgs e)
@@ -263,6 +448,16 @@ namespace KL_Firmware
             return result == DialogResult.Retry ? SendDialogResult.Retry
                 : result == DialogResult.Ignore ? SendDialogResult.Ignore
                 : SendDialogResult.Cancel;
+        }
+
+        private void DevicesTreeView_AfterSelect(object sender, TreeViewEventArgs e)
+        {
+            RefreshView();
+        }
+
+        private void ResetCheckBox_CheckedChanged(object sender, EventArgs e)
+        {
+            Configuration.ResetKlAfterPatching = resetCheckBox.Checked;
         }
 
         private void LegendButton_Click(object sender, EventArgs e)
@@ -309,6 +504,19 @@ namespace KL_Firmware
             this.legendButton = new System.Windows.Forms.Button();
             this.openArchiveButton = new System.Windows.Forms.Button();
             this.patchButton = new System.Windows.Forms.Button();
+            this.stopButton = new System.Windows.Forms.Button();
+            this.parallelCheckBox = new System.Windows.Forms.CheckBox();
+            this.resetCheckBox = new System.Windows.Forms.CheckBox();
+            this.tabControl = new System.Windows.Forms.TabControl();
+            this.uaTableTabPage = new System.Windows.Forms.TabPage();
+            this.uaTableListView = new KL_Firmware.Controls.ListViewNf();
+            this.uaAddressColumn = new System.Windows.Forms.ColumnHeader();
+            this.uaTypeColumn = new System.Windows.Forms.ColumnHeader();
+            this.uaKlVersionColumn = new System.Windows.Forms.ColumnHeader();
+            this.uaArchiveVersionColumn = new System.Windows.Forms.ColumnHeader();
+            this.uaStateColumn = new System.Windows.Forms.ColumnHeader();
+            this.uaProgressColumn = new System.Windows.Forms.ColumnHeader();
+            this.stateLabel = new System.Windows.Forms.Label();
             this.archiveListView = new KL_Firmware.Controls.ListViewNf();
             this.archiveTypeColumn = new System.Windows.Forms.ColumnHeader();
             this.archiveVersionColumn = new System.Windows.Forms.ColumnHeader();
@@ -319,6 +527,8 @@ namespace KL_Firmware
             this.txLabel = new System.Windows.Forms.Label();
             this.errorLabel = new System.Windows.Forms.Label();
             ((System.ComponentModel.ISupportInitialize)(this.maxAddressNumeric)).BeginInit();
+            this.tabControl.SuspendLayout();
+            this.uaTableTabPage.SuspendLayout();
             this.SuspendLayout();
             // 
             // portComboBox
@@ -403,6 +613,98 @@ namespace KL_Firmware
             this.patchButton.Text = "Прошить";
             this.patchButton.Click += new System.EventHandler(this.PatchButton_Click);
             // 
+            // stopButton
+            // 
+            this.stopButton.Enabled = false;
+            this.stopButton.Location = new System.Drawing.Point(224, 43);
+            this.stopButton.Name = "stopButton";
+            this.stopButton.Size = new System.Drawing.Size(80, 23);
+            this.stopButton.TabIndex = 12;
+            this.stopButton.Text = "Стоп";
+            this.stopButton.Click += new System.EventHandler(this.StopButton_Click);
+            // 
+            // parallelCheckBox
+            // 
+            this.parallelCheckBox.Location = new System.Drawing.Point(316, 46);
+            this.parallelCheckBox.Name = "parallelCheckBox";
+            this.parallelCheckBox.Size = new System.Drawing.Size(110, 17);
+            this.parallelCheckBox.TabIndex = 13;
+            this.parallelCheckBox.Text = "Параллельно";
+            // 
+            // resetCheckBox
+            // 
+            this.resetCheckBox.Location = new System.Drawing.Point(432, 46);
+            this.resetCheckBox.Name = "resetCheckBox";
+            this.resetCheckBox.Size = new System.Drawing.Size(220, 17);
+            this.resetCheckBox.TabIndex = 14;
+            this.resetCheckBox.Text = "Сбросить КЛ после прошивки";
+            this.resetCheckBox.CheckedChanged += new System.EventHandler(this.ResetCheckBox_CheckedChanged);
+            // 
+            // tabControl
+            // 
+            this.tabControl.Anchor = ((System.Windows.Forms.AnchorStyles)((((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom) | System.Windows.Forms.AnchorStyles.Left) | System.Windows.Forms.AnchorStyles.Right)));
+            this.tabControl.Controls.Add(this.uaTableTabPage);
+            this.tabControl.Location = new System.Drawing.Point(350, 76);
+            this.tabControl.Name = "tabControl";
+            this.tabControl.SelectedIndex = 0;
+            this.tabControl.Size = new System.Drawing.Size(638, 470);
+            this.tabControl.TabIndex = 22;
+            // 
+            // uaTableTabPage
+            // 
+            this.uaTableTabPage.Controls.Add(this.uaTableListView);
+            this.uaTableTabPage.Location = new System.Drawing.Point(4, 22);
+            this.uaTableTabPage.Name = "uaTableTabPage";
+            this.uaTableTabPage.Size = new System.Drawing.Size(630, 444);
+            this.uaTableTabPage.TabIndex = 0;
+            this.uaTableTabPage.Text = "Таблица УА";
+            // 
+            // uaTableListView
+            // 
+            this.uaTableListView.Columns.AddRange(new System.Windows.Forms.ColumnHeader[] {
+            this.uaAddressColumn,
+            this.uaTypeColumn,
+            this.uaKlVersionColumn,
+            this.uaArchiveVersionColumn,
+            this.uaStateColumn,
+            this.uaProgressColumn});
+            this.uaTableListView.Dock = System.Windows.Forms.DockStyle.Fill;
+            this.uaTableListView.FullRowSelect = true;
+            this.uaTableListView.Name = "uaTableListView";
+            this.uaTableListView.TabIndex = 0;
+            this.uaTableListView.View = System.Windows.Forms.View.Details;
+            this.uaTableListView.ColumnClick += new System.Windows.Forms.ColumnClickEventHandler(this.UaTableListView_ColumnClick);
+            // 
+            // uaAddressColumn
+            // 
+            this.uaAddressColumn.Text = "Адрес";
+            this.uaAddressColumn.Width = 50;
+            // 
+            // uaTypeColumn
+            // 
+            this.uaTypeColumn.Text = "Тип";
+            this.uaTypeColumn.Width = 100;
+            // 
+            // uaKlVersionColumn
+            // 
+            this.uaKlVersionColumn.Text = "Версия в КЛ";
+            this.uaKlVersionColumn.Width = 80;
+            // 
+            // uaArchiveVersionColumn
+            // 
+            this.uaArchiveVersionColumn.Text = "Версия в архиве";
+            this.uaArchiveVersionColumn.Width = 95;
+            // 
+            // uaStateColumn
+            // 
+            this.uaStateColumn.Text = "Состояние прошивки";
+            this.uaStateColumn.Width = 230;
+            // 
+            // uaProgressColumn
+            // 
+            this.uaProgressColumn.Text = "Прогресс";
+            this.uaProgressColumn.Width = 65;
+            // 
             // archiveListView
             // 
             this.archiveListView.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left)));
@@ -441,6 +743,8 @@ namespace KL_Firmware
             this.devicesTreeView.Size = new System.Drawing.Size(330, 280);
             this.devicesTreeView.TabIndex = 20;
             this.devicesTreeView.AfterCheck += new System.Windows.Forms.TreeViewEventHandler(this.DevicesTreeView_AfterCheck);
+            this.devicesTreeView.AfterSelect += new System.Windows.Forms.TreeViewEventHandler(this.DevicesTreeView_AfterSelect);
+            this.devicesTreeView.HideSelection = false;
             // 
             // progressBar
             // 
@@ -477,6 +781,14 @@ namespace KL_Firmware
             this.errorLabel.TabIndex = 33;
             this.errorLabel.Text = "Ошибок нет";
             // 
+            // stateLabel
+            // 
+            this.stateLabel.Anchor = ((System.Windows.Forms.AnchorStyles)(((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left) | System.Windows.Forms.AnchorStyles.Right)));
+            this.stateLabel.Location = new System.Drawing.Point(490, 590);
+            this.stateLabel.Name = "stateLabel";
+            this.stateLabel.Size = new System.Drawing.Size(498, 17);
+            this.stateLabel.TabIndex = 34;
+            // 
             // MainWindow
             // 
             this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
@@ -491,6 +803,11 @@ namespace KL_Firmware
             this.Controls.Add(this.legendButton);
             this.Controls.Add(this.openArchiveButton);
             this.Controls.Add(this.patchButton);
+            this.Controls.Add(this.stopButton);
+            this.Controls.Add(this.parallelCheckBox);
+            this.Controls.Add(this.resetCheckBox);
+            this.Controls.Add(this.tabControl);
+            this.Controls.Add(this.stateLabel);
             this.Controls.Add(this.archiveListView);
             this.Controls.Add(this.devicesTreeView);
             this.Controls.Add(this.progressBar);
@@ -501,6 +818,8 @@ namespace KL_Firmware
             this.Name = "MainWindow";
             this.Text = "MainWindow";
             ((System.ComponentModel.ISupportInitialize)(this.maxAddressNumeric)).EndInit();
+            this.uaTableTabPage.ResumeLayout(false);
+            this.tabControl.ResumeLayout(false);
             this.ResumeLayout(false);
 
         }
@@ -515,6 +834,19 @@ namespace KL_Firmware
         private System.Windows.Forms.Button legendButton;
         private System.Windows.Forms.Button openArchiveButton;
         private System.Windows.Forms.Button patchButton;
+        private System.Windows.Forms.Button stopButton;
+        private System.Windows.Forms.CheckBox parallelCheckBox;
+        private System.Windows.Forms.CheckBox resetCheckBox;
+        private System.Windows.Forms.TabControl tabControl;
+        private System.Windows.Forms.TabPage uaTableTabPage;
+        private KL_Firmware.Controls.ListViewNf uaTableListView;
+        private System.Windows.Forms.ColumnHeader uaAddressColumn;
+        private System.Windows.Forms.ColumnHeader uaTypeColumn;
+        private System.Windows.Forms.ColumnHeader uaKlVersionColumn;
+        private System.Windows.Forms.ColumnHeader uaArchiveVersionColumn;
+        private System.Windows.Forms.ColumnHeader uaStateColumn;
+        private System.Windows.Forms.ColumnHeader uaProgressColumn;
+        private System.Windows.Forms.Label stateLabel;
         private KL_Firmware.Controls.ListViewNf archiveListView;
         private System.Windows.Forms.ColumnHeader archiveTypeColumn;
         private System.Windows.Forms.ColumnHeader archiveVersionColumn;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using Common;
 using Enums;
@@ -221,6 +222,40 @@ namespace KL_Firmware.Models
 
             MainLogger.Error("Ошибка записи таблицы адресов подлежащих прошивке");
             return false;
+        }
+
+        /// <summary>
+        /// Запуск прошивки и чтение состояний раз в секунду, пока есть блоки в очереди или в процессе;
+        /// после отмены читаются последние состояния, без отмены КЛ сбрасывается, если так настроено
+        /// </summary>
+        public FirmwareState Run(Dictionary<byte, IList<string>> errors, Dictionary<byte, IList<string>> errorsCrc,
+            bool isParallel, CancellationToken ct, Action<FirmwareState, TimeSpan?> onState)
+        {
+            if (!WriteFirmwareToUpdate(ParseWhatToUpdate(errors, errorsCrc))) return null;
+            StartUpdateCommand(isParallel);
+
+            FirmwareState state;
+            while ((state = ReadFirmwareStates(ct)) != null)
+            {
+                onState(state, _modbus.ReadPatchingTimeRemaining(Device.Address).Item4);
+                if (!state.IsPatchingInProgress() && state.KlState != FirmwareStateEnum.NotYetPatched &&
+                    state.KlLoaderState.State != FirmwareStateEnum.NotYetPatched &&
+                    state.MaStates.Values.All(ma => ma.State != FirmwareStateEnum.NotYetPatched)) break;
+                ct.WaitHandle.WaitOne(1000);
+            }
+
+            if (ct.IsCancellationRequested)
+            {
+                state = ReadFirmwareStates(CancellationToken.None);
+                if (state != null) onState(state, null);
+            }
+            else if (Configuration.ResetKlAfterPatching)
+            {
+                _modbus.ResetKl(Device.Address);
+            }
+
+            MainLogger.Information($"Прошивка КЛ {Device.Address} завершена");
+            return state;
         }
 
         /// <summary>
