@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.IO.Ports;
 using System.Linq;
 using System.Threading;
@@ -31,6 +32,16 @@ namespace KL_Firmware
         private readonly Dictionary<byte, FirmwareState> _states = new Dictionary<byte, FirmwareState>();
         private readonly Dictionary<byte, int> _startSteps = new Dictionary<byte, int>();
         private readonly Dictionary<byte, TimeSpan?> _timeLeft = new Dictionary<byte, TimeSpan?>();
+
+        private readonly BrushHolder _brushHolder = new BrushHolder();
+        private Rectangle[] _uaRects = new Rectangle[0];
+        private Rectangle[] _uaInnerRects = new Rectangle[0];
+        private Rectangle[] _klRects = new Rectangle[0];
+        private Rectangle[] _klInnerRects = new Rectangle[0];
+        private Rectangle[] _klButtonRects = new Rectangle[0];
+        private Rectangle[] _bkuRects = new Rectangle[0];
+        private Rectangle[] _bkuInnerRects = new Rectangle[0];
+        private Rectangle[] _bkuButtonRects = new Rectangle[0];
 
         private int _rxCount;
         private int _txCount;
@@ -142,6 +153,8 @@ namespace KL_Firmware
             });
 
             FillTree();
+            DrawHelper.NeedRedrawButtons = true;
+            LayoutKlGraphic();
             RefreshView();
             connectButton.Enabled = searchButton.Enabled = patchButton.Enabled = true;
         }
@@ -305,6 +318,8 @@ namespace KL_Firmware
         {
             var updater = new Updater(_modbus, bku, FirmwareMode.BKU);
             var (versions, state) = await Task.Run(() => (updater.ReadFirmwareVersions(), updater.ReadFirmwareStates(CancellationToken.None)));
+            _states[bku.Address] = state;
+            klGraphicBox.Invalidate();
             var node = devicesTreeView.Nodes.Cast<TreeNode>().First(n => n.Tag == bku);
             if (versions != null && state != null)
             {
@@ -325,10 +340,16 @@ namespace KL_Firmware
 
         private async void StopButton_Click(object sender, EventArgs e)
         {
-            await Task.WhenAll(_running.Select(pair => Task.Run(() =>
+            await StopAsync(_running.Keys.ToList());
+        }
+
+        private async Task StopAsync(IEnumerable<byte> addresses)
+        {
+            var running = addresses.Where(_running.ContainsKey).Select(address => (address, _running[address])).ToList();
+            await Task.WhenAll(running.Select(pair => Task.Run(() =>
             {
-                Updater.StopUpdateCommand(_modbus, pair.Key);
-                pair.Value.Cancel();
+                Updater.StopUpdateCommand(_modbus, pair.address);
+                pair.Item2.Cancel();
             })));
         }
 
@@ -399,6 +420,157 @@ namespace KL_Firmware
             }
 
             uaTableListView.EndUpdate();
+
+            switch ((SelectedTab) tabControl.SelectedIndex)
+            {
+                case SelectedTab.UaGraphic:
+                    uaGraphicBox.Invalidate();
+                    break;
+                case SelectedTab.KlGraphic:
+                    klGraphicBox.Invalidate();
+                    break;
+            }
+        }
+
+        private void TabControl_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            RefreshView();
+        }
+
+        private void UaGraphicBox_Paint(object sender, PaintEventArgs e)
+        {
+            DrawHelper.RecalculateRectangles(ref _uaRects, ref _uaInnerRects, uaGraphicBox.Width, uaGraphicBox.Height);
+            var kl = SelectedKl;
+            var state = kl != null && _states.TryGetValue(kl.Address, out var value) ? value : null;
+            var black = _brushHolder.GetBrush(Color.Black);
+            for (var i = 0; i < _uaRects.Length; i++)
+            {
+                var address = i + 1;
+                var rect = _uaRects[i];
+                if (kl == null || !kl.PresentMas.Contains(address))
+                {
+                    e.Graphics.FillRectangle(_brushHolder.GetBrush(Color.Gainsboro), rect);
+                    e.Graphics.DrawString(address.ToString(), DrawHelper.AddressFont, black, rect.X, rect.Y);
+                    continue;
+                }
+
+                var type = kl.GetMaType(address);
+                var ma = state != null && state.MaStates.TryGetValue(address, out var maState) ? maState : (FirmwareStateEnum.Undefined, 0);
+                e.Graphics.FillRectangle(_brushHolder.GetBrush(StateDictionary.GetState(kl.MaStates[address], type).Item2), rect);
+                e.Graphics.FillRectangle(_brushHolder.GetBrush(FirmwareStateDictionary.GetGraphicColor(ma.Item1)), _uaInnerRects[i]);
+                e.Graphics.DrawString(address.ToString(), DrawHelper.AddressFont, black, rect.X, rect.Y);
+                e.Graphics.DrawString(type, DrawHelper.MaTypeFont, black, rect.X, rect.Y + DrawHelper.AddressFont.Size + 2);
+                e.Graphics.DrawString($"{ma.Item2 * 10}%", DrawHelper.ProgressFont, black, rect.X,
+                    rect.Y + rect.Height - DrawHelper.ProgressFont.Size - rect.Height / 4);
+            }
+        }
+
+        private void UaGraphicBox_Resize(object sender, EventArgs e)
+        {
+            uaGraphicBox.Invalidate();
+        }
+
+        /// <summary>
+        /// Раскладка плиток КЛ и под ними БКУ; кнопки плиток создаются заново, когда раскладка изменилась
+        /// </summary>
+        private void LayoutKlGraphic()
+        {
+            DrawHelper.RecalculateRectanglesKl(ref _klRects, ref _klInnerRects, ref _klButtonRects, klGraphicBox.Width, klGraphicBox.Height);
+            var bkuTop = BkuTop;
+            DrawHelper.RecalculateRectanglesBku(ref _bkuRects, ref _bkuInnerRects, ref _bkuButtonRects, klGraphicBox.Width,
+                Math.Max(0, klGraphicBox.Height - bkuTop));
+            if (!DrawHelper.NeedRedrawButtons) return;
+
+            DrawHelper.NeedRedrawButtons = false;
+            foreach (var old in klGraphicBox.Controls.Cast<Control>().ToList())
+            {
+                old.Dispose();
+            }
+
+            var kls = _devices.OfType<Kl>().Take(_klRects.Length).ToList();
+            for (var i = 0; i < kls.Count; i++)
+            {
+                var kl = kls[i];
+                AddTileButton(_klButtonRects[i * 2], 0, "Прошить", async () => await PatchAsync(new List<IDevice> {kl}));
+                AddTileButton(_klButtonRects[i * 2 + 1], 0, "Стоп", async () => await StopAsync(new[] {kl.Address}));
+            }
+
+            var bkus = _devices.OfType<Bku>().Take(_bkuRects.Length).ToList();
+            for (var i = 0; i < bkus.Count; i++)
+            {
+                var bku = bkus[i];
+                AddTileButton(_bkuButtonRects[i], bkuTop, "Прошить", async () => await PatchAsync(new List<IDevice> {bku}));
+            }
+        }
+
+        /// <summary>
+        /// Плитки БКУ идут под занятыми рядами плиток КЛ
+        /// </summary>
+        private int BkuTop => (Math.Min(_devices.OfType<Kl>().Count(), _klRects.Length) + 3) / 4 * (DrawHelper.CurrentRectSizeKl + 4);
+
+        private void AddTileButton(Rectangle rect, int top, string text, Action click)
+        {
+            var button = new Button
+            {
+                Bounds = new Rectangle(rect.X, rect.Y + top, rect.Width, rect.Height),
+                Font = DrawHelper.DataFontKl,
+                Text = text
+            };
+            button.Click += (sender, e) => click();
+            klGraphicBox.Controls.Add(button);
+        }
+
+        private void KlGraphicBox_Paint(object sender, PaintEventArgs e)
+        {
+            LayoutKlGraphic();
+            var black = _brushHolder.GetBrush(Color.Black);
+            var kls = _devices.OfType<Kl>().Take(_klRects.Length).ToList();
+            for (var i = 0; i < kls.Count; i++)
+            {
+                var inner = _klInnerRects[i];
+                var lineHeight = DrawHelper.DataFontKl.GetHeight(e.Graphics);
+                e.Graphics.FillRectangle(_brushHolder.GetBrush(Color.SteelBlue), _klRects[i]);
+                e.Graphics.FillRectangle(_brushHolder.GetBrush(Color.White), inner);
+                e.Graphics.DrawString($"КЛ-И {kls[i].Address}", DrawHelper.AddressFontKl, black, inner.X + 3, inner.Y + 3);
+                var y = inner.Y + 6 + DrawHelper.AddressFontKl.GetHeight(e.Graphics);
+                if (_states.TryGetValue(kls[i].Address, out var state))
+                {
+                    var ui = new FirmwareStateUi(state);
+                    e.Graphics.DrawString(ui.KlState, DrawHelper.DataFontKl, _brushHolder.GetBrush(ui.KlStateColor), inner.X + 3, y);
+                    foreach (var line in new[]
+                             {
+                                 $"МА успешно: {ui.PatchedSuccessfully}", $"МА с ошибкой: {ui.PatchedWithError}",
+                                 $"МА в процессе: {ui.PatchingInProgress}", $"МА в очереди: {ui.NotYetPatched}"
+                             })
+                    {
+                        y += lineHeight;
+                        e.Graphics.DrawString(line, DrawHelper.DataFontKl, black, inner.X + 3, y);
+                    }
+                }
+
+                e.Graphics.DrawString($"Версия {kls[i].Version}, загрузчик {kls[i].LoaderVersion}", DrawHelper.DataFontKl, black,
+                    inner.X + 3, _klButtonRects[i * 2].Bottom + 4);
+            }
+
+            var bkuTop = BkuTop;
+            var bkus = _devices.OfType<Bku>().Take(_bkuRects.Length).ToList();
+            for (var i = 0; i < bkus.Count; i++)
+            {
+                var inner = _bkuInnerRects[i];
+                inner.Offset(0, bkuTop);
+                var outer = _bkuRects[i];
+                outer.Offset(0, bkuTop);
+                var state = _states.TryGetValue(bkus[i].Address, out var value) ? value.BkuState : FirmwareStateEnum.Undefined;
+                e.Graphics.FillRectangle(_brushHolder.GetBrush(Color.SteelBlue), outer);
+                e.Graphics.FillRectangle(_brushHolder.GetBrush(FirmwareStateDictionary.GetGraphicColor(state)), inner);
+                e.Graphics.DrawString($"БКУ {bkus[i].Address}\n{FirmwareStateDictionary.GetState(state)}", DrawHelper.AddressFontBku, black,
+                    new RectangleF(inner.X, inner.Y, inner.Width, _bkuButtonRects[i].Y + bkuTop - inner.Y));
+            }
+        }
+
+        private void KlGraphicBox_Resize(object sender, EventArgs e)
+        {
+            klGraphicBox.Invalidate();
         }
 
         private void AddUaRow(string address, string type, (int Version, bool IsValid)? version, FirmwareStateEnum? state, int? progress)
@@ -482,6 +654,7 @@ namespace KL_Firmware
             {
                 components.Dispose();
                 _port?.Close();
+                _brushHolder.Dispose();
             }
             base.Dispose(disposing);
         }
@@ -517,6 +690,10 @@ namespace KL_Firmware
             this.uaStateColumn = new System.Windows.Forms.ColumnHeader();
             this.uaProgressColumn = new System.Windows.Forms.ColumnHeader();
             this.stateLabel = new System.Windows.Forms.Label();
+            this.uaGraphicTabPage = new System.Windows.Forms.TabPage();
+            this.uaGraphicBox = new System.Windows.Forms.PictureBox();
+            this.klGraphicTabPage = new System.Windows.Forms.TabPage();
+            this.klGraphicBox = new System.Windows.Forms.PictureBox();
             this.archiveListView = new KL_Firmware.Controls.ListViewNf();
             this.archiveTypeColumn = new System.Windows.Forms.ColumnHeader();
             this.archiveVersionColumn = new System.Windows.Forms.ColumnHeader();
@@ -529,6 +706,10 @@ namespace KL_Firmware
             ((System.ComponentModel.ISupportInitialize)(this.maxAddressNumeric)).BeginInit();
             this.tabControl.SuspendLayout();
             this.uaTableTabPage.SuspendLayout();
+            this.uaGraphicTabPage.SuspendLayout();
+            this.klGraphicTabPage.SuspendLayout();
+            ((System.ComponentModel.ISupportInitialize)(this.uaGraphicBox)).BeginInit();
+            ((System.ComponentModel.ISupportInitialize)(this.klGraphicBox)).BeginInit();
             this.SuspendLayout();
             // 
             // portComboBox
@@ -644,20 +825,59 @@ namespace KL_Firmware
             // 
             this.tabControl.Anchor = ((System.Windows.Forms.AnchorStyles)((((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom) | System.Windows.Forms.AnchorStyles.Left) | System.Windows.Forms.AnchorStyles.Right)));
             this.tabControl.Controls.Add(this.uaTableTabPage);
+            this.tabControl.Controls.Add(this.uaGraphicTabPage);
+            this.tabControl.Controls.Add(this.klGraphicTabPage);
             this.tabControl.Location = new System.Drawing.Point(350, 76);
             this.tabControl.Name = "tabControl";
             this.tabControl.SelectedIndex = 0;
-            this.tabControl.Size = new System.Drawing.Size(638, 470);
+            this.tabControl.Size = new System.Drawing.Size(838, 594);
             this.tabControl.TabIndex = 22;
+            this.tabControl.SelectedIndexChanged += new System.EventHandler(this.TabControl_SelectedIndexChanged);
             // 
             // uaTableTabPage
             // 
             this.uaTableTabPage.Controls.Add(this.uaTableListView);
             this.uaTableTabPage.Location = new System.Drawing.Point(4, 22);
             this.uaTableTabPage.Name = "uaTableTabPage";
-            this.uaTableTabPage.Size = new System.Drawing.Size(630, 444);
+            this.uaTableTabPage.Size = new System.Drawing.Size(830, 568);
             this.uaTableTabPage.TabIndex = 0;
             this.uaTableTabPage.Text = "Таблица УА";
+            // 
+            // uaGraphicTabPage
+            // 
+            this.uaGraphicTabPage.Controls.Add(this.uaGraphicBox);
+            this.uaGraphicTabPage.Location = new System.Drawing.Point(4, 22);
+            this.uaGraphicTabPage.Name = "uaGraphicTabPage";
+            this.uaGraphicTabPage.Size = new System.Drawing.Size(830, 568);
+            this.uaGraphicTabPage.TabIndex = 1;
+            this.uaGraphicTabPage.Text = "Графика УА";
+            // 
+            // uaGraphicBox
+            // 
+            this.uaGraphicBox.BackColor = System.Drawing.Color.White;
+            this.uaGraphicBox.Dock = System.Windows.Forms.DockStyle.Fill;
+            this.uaGraphicBox.Name = "uaGraphicBox";
+            this.uaGraphicBox.TabStop = false;
+            this.uaGraphicBox.Paint += new System.Windows.Forms.PaintEventHandler(this.UaGraphicBox_Paint);
+            this.uaGraphicBox.Resize += new System.EventHandler(this.UaGraphicBox_Resize);
+            // 
+            // klGraphicTabPage
+            // 
+            this.klGraphicTabPage.Controls.Add(this.klGraphicBox);
+            this.klGraphicTabPage.Location = new System.Drawing.Point(4, 22);
+            this.klGraphicTabPage.Name = "klGraphicTabPage";
+            this.klGraphicTabPage.Size = new System.Drawing.Size(830, 568);
+            this.klGraphicTabPage.TabIndex = 2;
+            this.klGraphicTabPage.Text = "Графика КЛ";
+            // 
+            // klGraphicBox
+            // 
+            this.klGraphicBox.BackColor = System.Drawing.Color.White;
+            this.klGraphicBox.Dock = System.Windows.Forms.DockStyle.Fill;
+            this.klGraphicBox.Name = "klGraphicBox";
+            this.klGraphicBox.TabStop = false;
+            this.klGraphicBox.Paint += new System.Windows.Forms.PaintEventHandler(this.KlGraphicBox_Paint);
+            this.klGraphicBox.Resize += new System.EventHandler(this.KlGraphicBox_Resize);
             // 
             // uaTableListView
             // 
@@ -713,7 +933,7 @@ namespace KL_Firmware
             this.archiveVersionColumn,
             this.archiveDescriptionColumn});
             this.archiveListView.FullRowSelect = true;
-            this.archiveListView.Location = new System.Drawing.Point(12, 362);
+            this.archiveListView.Location = new System.Drawing.Point(12, 486);
             this.archiveListView.Name = "archiveListView";
             this.archiveListView.Size = new System.Drawing.Size(330, 184);
             this.archiveListView.TabIndex = 21;
@@ -740,7 +960,7 @@ namespace KL_Firmware
             this.devicesTreeView.CheckBoxes = true;
             this.devicesTreeView.Location = new System.Drawing.Point(12, 76);
             this.devicesTreeView.Name = "devicesTreeView";
-            this.devicesTreeView.Size = new System.Drawing.Size(330, 280);
+            this.devicesTreeView.Size = new System.Drawing.Size(330, 404);
             this.devicesTreeView.TabIndex = 20;
             this.devicesTreeView.AfterCheck += new System.Windows.Forms.TreeViewEventHandler(this.DevicesTreeView_AfterCheck);
             this.devicesTreeView.AfterSelect += new System.Windows.Forms.TreeViewEventHandler(this.DevicesTreeView_AfterSelect);
@@ -749,15 +969,15 @@ namespace KL_Firmware
             // progressBar
             // 
             this.progressBar.Anchor = ((System.Windows.Forms.AnchorStyles)(((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left) | System.Windows.Forms.AnchorStyles.Right)));
-            this.progressBar.Location = new System.Drawing.Point(12, 556);
+            this.progressBar.Location = new System.Drawing.Point(12, 680);
             this.progressBar.Name = "progressBar";
-            this.progressBar.Size = new System.Drawing.Size(976, 25);
+            this.progressBar.Size = new System.Drawing.Size(1176, 25);
             this.progressBar.TabIndex = 30;
             // 
             // rxLabel
             // 
             this.rxLabel.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left)));
-            this.rxLabel.Location = new System.Drawing.Point(12, 590);
+            this.rxLabel.Location = new System.Drawing.Point(12, 714);
             this.rxLabel.Name = "rxLabel";
             this.rxLabel.Size = new System.Drawing.Size(80, 17);
             this.rxLabel.TabIndex = 31;
@@ -766,7 +986,7 @@ namespace KL_Firmware
             // txLabel
             // 
             this.txLabel.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left)));
-            this.txLabel.Location = new System.Drawing.Point(98, 590);
+            this.txLabel.Location = new System.Drawing.Point(98, 714);
             this.txLabel.Name = "txLabel";
             this.txLabel.Size = new System.Drawing.Size(80, 17);
             this.txLabel.TabIndex = 32;
@@ -775,7 +995,7 @@ namespace KL_Firmware
             // errorLabel
             // 
             this.errorLabel.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left)));
-            this.errorLabel.Location = new System.Drawing.Point(184, 590);
+            this.errorLabel.Location = new System.Drawing.Point(184, 714);
             this.errorLabel.Name = "errorLabel";
             this.errorLabel.Size = new System.Drawing.Size(300, 17);
             this.errorLabel.TabIndex = 33;
@@ -784,16 +1004,16 @@ namespace KL_Firmware
             // stateLabel
             // 
             this.stateLabel.Anchor = ((System.Windows.Forms.AnchorStyles)(((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left) | System.Windows.Forms.AnchorStyles.Right)));
-            this.stateLabel.Location = new System.Drawing.Point(490, 590);
+            this.stateLabel.Location = new System.Drawing.Point(490, 714);
             this.stateLabel.Name = "stateLabel";
-            this.stateLabel.Size = new System.Drawing.Size(498, 17);
+            this.stateLabel.Size = new System.Drawing.Size(698, 17);
             this.stateLabel.TabIndex = 34;
             // 
             // MainWindow
             // 
             this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
-            this.ClientSize = new System.Drawing.Size(1000, 616);
+            this.ClientSize = new System.Drawing.Size(1200, 740);
             this.Controls.Add(this.portComboBox);
             this.Controls.Add(this.refreshPortsButton);
             this.Controls.Add(this.connectButton);
@@ -819,6 +1039,10 @@ namespace KL_Firmware
             this.Text = "MainWindow";
             ((System.ComponentModel.ISupportInitialize)(this.maxAddressNumeric)).EndInit();
             this.uaTableTabPage.ResumeLayout(false);
+            this.uaGraphicTabPage.ResumeLayout(false);
+            this.klGraphicTabPage.ResumeLayout(false);
+            ((System.ComponentModel.ISupportInitialize)(this.uaGraphicBox)).EndInit();
+            ((System.ComponentModel.ISupportInitialize)(this.klGraphicBox)).EndInit();
             this.tabControl.ResumeLayout(false);
             this.ResumeLayout(false);
 
@@ -847,6 +1071,10 @@ namespace KL_Firmware
         private System.Windows.Forms.ColumnHeader uaStateColumn;
         private System.Windows.Forms.ColumnHeader uaProgressColumn;
         private System.Windows.Forms.Label stateLabel;
+        private System.Windows.Forms.TabPage uaGraphicTabPage;
+        private System.Windows.Forms.PictureBox uaGraphicBox;
+        private System.Windows.Forms.TabPage klGraphicTabPage;
+        private System.Windows.Forms.PictureBox klGraphicBox;
         private KL_Firmware.Controls.ListViewNf archiveListView;
         private System.Windows.Forms.ColumnHeader archiveTypeColumn;
         private System.Windows.Forms.ColumnHeader archiveVersionColumn;
