@@ -18,9 +18,6 @@ namespace KL_Firmware
 {
     public class MainWindow : Form
     {
-        private const string LoaderKlNode = "Загрузчик КЛ";
-        private const string LoaderBkuNode = "Загрузчик БКУ";
-
         private SerialPort _port;
         private ModbusSerialMaster _modbus;
         private List<IDevice> _devices = new List<IDevice>();
@@ -168,7 +165,7 @@ namespace KL_Firmware
                 if (device is Kl kl)
                 {
                     var node = new TreeNode($"КЛ-И {kl.Address} (версия {kl.Version}, загрузчик {kl.LoaderVersion})") {Tag = kl};
-                    node.Nodes.Add(new TreeNode(LoaderKlNode) {Tag = LoaderKlNode});
+                    node.Nodes.Add(new TreeNode(CommonTypes.LoaderCommonType) {Tag = CommonTypes.LoaderCommonType});
                     foreach (var address in kl.PresentMas)
                     {
                         node.Nodes.Add(new TreeNode($"{address}: {kl.GetMaType(address)}") {Tag = address});
@@ -179,7 +176,7 @@ namespace KL_Firmware
                 else if (device is Bku bku)
                 {
                     var node = new TreeNode($"БКУ {bku.Address} (версия {bku.Version}, загрузчик {bku.LoaderVersion})") {Tag = bku};
-                    node.Nodes.Add(new TreeNode(LoaderBkuNode) {Tag = LoaderBkuNode});
+                    node.Nodes.Add(new TreeNode(CommonTypes.BkuLoaderType) {Tag = CommonTypes.BkuLoaderType});
                     devicesTreeView.Nodes.Add(node);
                 }
             }
