@@ -315,11 +315,11 @@ namespace KL_Firmware
         {
             var updater = new Updater(_modbus, bku, FirmwareMode.BKU);
             var (versions, state) = await Task.Run(() => (updater.ReadFirmwareVersions(), updater.ReadFirmwareStates(CancellationToken.None)));
-            _states[bku.Address] = state;
-            klGraphicBox.Invalidate();
             var node = devicesTreeView.Nodes.Cast<TreeNode>().First(n => n.Tag == bku);
             if (versions != null && state != null)
             {
+                _states[bku.Address] = state;
+                klGraphicBox.Invalidate();
                 node.Text = $"БКУ {bku.Address}: версия {versions.BkuVersion.Version} ({FirmwareStateDictionary.GetState(state.BkuState)}), " +
                             $"загрузчик {versions.BkuLoaderVersion.Version} ({FirmwareStateDictionary.GetState(state.BkuLoaderState.State)})";
             }
