@@ -255,6 +255,7 @@ namespace KL_Firmware
                 // always ensures.
                 _brushHolder.Dispose();
                 _graphics.Dispose();
+                _overlay.Dispose();
             }
             base.Dispose(disposing);
         }

@@ -142,7 +142,6 @@ namespace KL_Firmware
                     {
                         progressBar.Value = done;
                         progressBar.SetText($"Поиск: адрес {done} из {count}, найдено {found.Count}");
-                        progressBar.Invalidate();
                     });
                 }
 
@@ -300,7 +299,6 @@ namespace KL_Firmware
             }
 
             progressBar.SetText(result == SendDialogResult.Cancel ? "Загрузка отменена" : "Прошивка завершена");
-            progressBar.Invalidate();
             _running.Clear();
             SetBusy(false);
         }
@@ -398,7 +396,6 @@ namespace KL_Firmware
                     progressBar.Maximum = steps;
                     progressBar.Value = Math.Max(0, steps - state.GetRemainingSteps());
                     progressBar.SetText($"КЛ {kl.Address}: осталось {_timeLeft[kl.Address]?.ToString(@"mm\:ss") ?? "-"}");
-                    progressBar.Invalidate();
                 }
             }
 
@@ -605,7 +602,6 @@ namespace KL_Firmware
             {
                 progressBar.Value = (int) e.Percent;
                 progressBar.SetText(e.Details);
-                progressBar.Invalidate();
             });
         }
 

@@ -105,11 +105,15 @@ namespace KL_Firmware
 
                 byte[] bytes = {byteList[byteList.Count - 2], byteList[byteList.Count - 1]};
 
-                ushort len = BAToUInt16(bytes);
+                ushort storedCrc = BAToUInt16(bytes);
 
                 byteList.RemoveAt(byteList.Count - 1);
                 byteList.RemoveAt(byteList.Count - 1);
                 crc = Crc16.ComputeChecksum(Crc16Algorithm.Standard, byteList.ToArray());
+                if (crc != storedCrc)
+                {
+                    throw new InvalidDataException($"Неверная контрольная сумма файла {GetFileNameWithoutPath(name)}");
+                }
 
                 return byteList;
             }
@@ -121,7 +125,7 @@ namespace KL_Firmware
         {
             foreach (var file in Directory.GetFiles(_pathToNewFolder))
             {
-                string[] fileInfo = GetFileNameWithoutPath(file).Split('_');
+                string[] fileInfo = Path.GetFileNameWithoutExtension(GetFileNameWithoutPath(file)).Split('_');
                 string curDeviceName = fileInfo.First();
                 string curFWVersion = fileInfo.Last();
                 bool isScript = fileInfo.Length > 2;
@@ -159,8 +163,14 @@ namespace KL_Firmware
             _pathToNewFolder += Path.DirectorySeparatorChar + "DecompressedFirmware";
             ZipFile.ExtractToDirectory(Filename, _pathToNewFolder, Encoding.GetEncoding(1251));
 
-            GetFilesInfo();
-            Directory.Delete(_pathToNewFolder, true);
+            try
+            {
+                GetFilesInfo();
+            }
+            finally
+            {
+                Directory.Delete(_pathToNewFolder, true);
+            }
         }
 
         public Dictionary<string, (string, string)> GetDescription()

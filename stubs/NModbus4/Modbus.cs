@@ -9,17 +9,18 @@ using NullFX.CRC;
 namespace Modbus
 {
     /// <summary>
-    /// The slave answered with an exception; FunctionCode holds the exception code of that answer.
+    /// The slave answered with an exception: SlaveExceptionCode is the exception code that follows the
+    /// answer's function code (the request's with bit 0x80 set).
     /// </summary>
     public class SlaveException : Exception
     {
-        public SlaveException(byte slave, byte functionCode)
-            : base($"Slave {slave} answered with exception code {functionCode}")
+        public SlaveException(byte slave, byte functionCode, byte slaveExceptionCode)
+            : base($"Slave {slave} answered function {functionCode} with exception code {slaveExceptionCode}")
         {
-            FunctionCode = functionCode;
+            SlaveExceptionCode = slaveExceptionCode;
         }
 
-        public byte FunctionCode { get; }
+        public byte SlaveExceptionCode { get; }
     }
 }
 
@@ -73,7 +74,7 @@ namespace Modbus.Device
                     return RequestOnce(pdu, answerLength);
                 }
                 catch (Exception ex) when (attempt < Retries && (ex is TimeoutException || ex is IOException ||
-                                                                 ex is SlaveException se && se.FunctionCode == SlaveBusyCode && SlaveBusyUsesRetryCount))
+                                                                 ex is SlaveException se && se.SlaveExceptionCode == SlaveBusyCode && SlaveBusyUsesRetryCount))
                 {
                     Thread.Sleep(WaitToRetryMilliseconds);
                 }
@@ -108,7 +109,7 @@ namespace Modbus.Device
 
             if ((body[1] & 0x80) != 0)
             {
-                throw new SlaveException(body[0], body[2]);
+                throw new SlaveException(body[0], body[1], body[2]);
             }
 
             return body;

@@ -1,7 +1,9 @@
 using System;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Text;
+using NullFX.CRC;
 
 namespace KL_Firmware.Tests
 {
@@ -32,12 +34,15 @@ namespace KL_Firmware.Tests
         public static byte[] Text(string text) => Encoding.UTF8.GetBytes(text);
 
         /// <summary>
-        /// An image of the given length with the two trailing bytes that Zip drops.
+        /// An image of the given length followed by its CRC (low byte first), which Zip checks and drops.
         /// </summary>
         public static byte[] Image(int length, byte seed)
         {
             var image = new byte[length + 2];
-            for (var i = 0; i < image.Length; i++) image[i] = (byte) (seed + i * 7);
+            for (var i = 0; i < length; i++) image[i] = (byte) (seed + i * 7);
+            var crc = Crc16.ComputeChecksum(Crc16Algorithm.Standard, image.Take(length).ToArray());
+            image[length] = (byte) crc;
+            image[length + 1] = (byte) (crc >> 8);
             return image;
         }
     }

@@ -43,6 +43,10 @@ namespace KL_Firmware.Tests
             Assert.Equal((40, 50), (bkuRects.Length, bkuRects[0].Width));
             Assert.Equal(bkuInner[9].X + 3, bkuButtons[9].X);
 
+            DrawHelper.RecalculateRectanglesBku(ref bkuRects, ref bkuInner, ref bkuButtons, 414, 300);
+
+            Assert.Equal(50, bkuRects[0].Width);
+
             DrawHelper.RecalculateRectanglesKl(ref rects, ref inner, ref buttons, 1052, 364);
 
             Assert.Equal(180, rects[0].Height);

@@ -49,9 +49,7 @@ namespace KL_Firmware.Common
         {
             var rectSize = (int) Math.Round(Math.Max((width - 14) / 8.0, _minRectSizeBku));
 
-            // The height check uses rectSize*8 even though there are 5 rows, while the fallback
-            // divides by 5. Both stay as written.
-            if (rectSize * 8 + 2 > height) // число 2 - размер обрамления
+            if (rectSize * 5 + 2 > height) // число 2 - размер обрамления
             {
                 rectSize = (int) Math.Round(Math.Max((height - 2) / 5.0, _minRectSizeBku));
             }
@@ -62,9 +60,9 @@ namespace KL_Firmware.Common
                 marginBetweenRequestRects = 0;
             }
 
-            // Returns early when the size is unchanged, so fonts are not disposed and recreated on
-            // every resize event. The margin computed above is then not applied.
-            if (rects.Length != 0 && rects[0].Height == rectSize)
+            // Returns early when the size and margin are unchanged, so fonts are not disposed and
+            // recreated on every resize event.
+            if (rects.Length != 0 && rects[0].Height == rectSize && rects[0].X == marginBetweenRequestRects)
             {
                 return;
             }
@@ -132,7 +130,7 @@ namespace KL_Firmware.Common
                 marginBetweenRequestRects = 0;
             }
 
-            if (rects.Length != 0 && rects[0].Height == rectSize)
+            if (rects.Length != 0 && rects[0].Height == rectSize && rects[0].X == marginBetweenRequestRects)
             {
                 return;
             }
@@ -206,7 +204,7 @@ namespace KL_Firmware.Common
                 marginBetweenRequestRects = 0;
             }
 
-            if (rects.Length != 0 && rects[0].Height == rectSize)
+            if (rects.Length != 0 && rects[0].Height == rectSize && rects[0].X == marginBetweenRequestRects)
             {
                 return;
             }

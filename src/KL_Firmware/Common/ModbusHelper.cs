@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using Common;
 using static Common.Logger;
 using Enums;
@@ -39,24 +40,26 @@ namespace KL_Firmware.Common
 
         /// <summary>
         /// Gives one lock object per device address, so operations on the same address are
-        /// serialised. The dictionary itself is not locked, so concurrent first calls for new
-        /// addresses race.
+        /// serialised. The dictionary itself is locked, so concurrent first calls for new
+        /// addresses get the same object.
         /// </summary>
         public static object GetModbusLock(byte klAddress)
         {
-            if (!_lockDictionary.ContainsKey(klAddress))
+            lock (_lockDictionary)
             {
-                _lockDictionary[klAddress] = new object();
-            }
+                if (!_lockDictionary.ContainsKey(klAddress))
+                {
+                    _lockDictionary[klAddress] = new object();
+                }
 
-            return _lockDictionary[klAddress];
+                return _lockDictionary[klAddress];
+            }
         }
 
         public static ModbusError WriteRegisters(this IModbusSerialMaster mb, byte kl, ushort startAddress,
             ushort[] values)
         {
-            // Numbers each operation so its request and result log lines can be matched. The
-            // increment is not atomic.
+            // Numbers each operation so its request and result log lines can be matched.
             var operationCounter = OperationCounter;
 
             lock (GetModbusLock(kl))
@@ -102,15 +105,15 @@ namespace KL_Firmware.Common
                     
                     // The slave exception code is cast straight to ModbusError, so codes with no
                     // matching enum member give unnamed values.
-                    var error = (ModbusError) Enum.ToObject(typeof(ModbusError), ex.FunctionCode);
+                    var error = (ModbusError) Enum.ToObject(typeof(ModbusError), ex.SlaveExceptionCode);
                     
                     ErrorCallback.Invoke(kl, new ModbusErrorEventArgs(error, kl));
 
                     MainLogger.Error(
-                        $"[ЗАПИСЬ][#{operationCounter}] Ошибка устройства с кодом {ex.FunctionCode} ({error.ToString()}) при записи значения [{Bytes.UshortToString(values)}] начиная с адреса {startAddress} для кл {kl}: {ex.Message}");
+                        $"[ЗАПИСЬ][#{operationCounter}] Ошибка устройства с кодом {ex.SlaveExceptionCode} ({error.ToString()}) при записи значения [{Bytes.UshortToString(values)}] начиная с адреса {startAddress} для кл {kl}: {ex.Message}");
                     MainLogger.Error(ex.StackTrace);
 
-                    return (ModbusError) Enum.ToObject(typeof(ModbusError), ex.FunctionCode);
+                    return (ModbusError) Enum.ToObject(typeof(ModbusError), ex.SlaveExceptionCode);
                 }
                 catch (Exception ex)
                 {
@@ -189,14 +192,14 @@ namespace KL_Firmware.Common
                 {
                     Rx();
                     
-                    var error = (ModbusError) Enum.ToObject(typeof(ModbusError), ex.FunctionCode);
+                    var error = (ModbusError) Enum.ToObject(typeof(ModbusError), ex.SlaveExceptionCode);
                     
                     ErrorCallback.Invoke(kl, new ModbusErrorEventArgs(error, kl));
                     
                     if (!suppressErrors)
                     {
                         MainLogger.Error(
-                            $"[ЧТЕНИЕ][#{operationCounter}] Ошибка устройства с кодом {ex.FunctionCode} ({error.ToString()}) при чтении {length * 2} байт с адреса {startAddress} для кл {kl}: {ex.Message}");
+                            $"[ЧТЕНИЕ][#{operationCounter}] Ошибка устройства с кодом {ex.SlaveExceptionCode} ({error.ToString()}) при чтении {length * 2} байт с адреса {startAddress} для кл {kl}: {ex.Message}");
                     }
 
                     if (!suppressErrors)
@@ -256,7 +259,7 @@ namespace KL_Firmware.Common
         /// </summary>
         private static int OperationCounter
         {
-            get => _operationCounter++;
+            get => Interlocked.Increment(ref _operationCounter) - 1;
         }
     }
 }

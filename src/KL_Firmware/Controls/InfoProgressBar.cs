@@ -22,6 +22,7 @@ namespace KL_Firmware.Controls
         public void SetText(string text)
         {
             _text = text;
+            Invalidate();
         }
 
         protected override void OnPaint(PaintEventArgs e)
