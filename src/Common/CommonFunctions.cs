@@ -4,6 +4,7 @@ using System.IO.Ports;
 using System.Windows.Forms;
 using Modbus.Device;
 using KL_Firmware.Common;
+using KL_Firmware.Enums;
 using KL_Firmware.Models;
 
 namespace Common
@@ -81,9 +82,9 @@ namespace Common
         public static IDevice FindDevice(IModbusSerialMaster mb, byte address)
         {
             var res = ModbusHelper.ReadRegisters(mb, address, (ushort)Enums.KlRegs.TYPE, 2, true);
-            // Register 1000 is read before the type check; if it fails, 255 is passed to the
+            // The loader version is read before the type check; if it fails, 255 is passed to the
             // device constructors instead.
-            var res1 = ModbusHelper.ReadRegisters(mb, address, 1000, 1, true);
+            var res1 = ModbusHelper.ReadRegisters(mb, address, (ushort)FirmwareRegs.LoaderVersion, 1, true);
             if (res.Item2 != Enums.ModbusError.None) return null;
 
             // Only the low byte of each type register is used; for example 0x1203 gives 0x03.

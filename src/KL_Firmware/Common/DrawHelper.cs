@@ -49,9 +49,9 @@ namespace KL_Firmware.Common
         {
             var rectSize = (int) Math.Round(Math.Max((width - 14) / 8.0, _minRectSizeBku));
 
-            if (rectSize * 5 + 2 > height) // число 2 - размер обрамления
+            if (rectSize * 5 + _rectBorderSizeBku > height)
             {
-                rectSize = (int) Math.Round(Math.Max((height - 2) / 5.0, _minRectSizeBku));
+                rectSize = (int) Math.Round(Math.Max((height - _rectBorderSizeBku) / 5.0, _minRectSizeBku));
             }
 
             var marginBetweenRequestRects = (width - rectSize * 8 - 16) / 7;
@@ -79,14 +79,14 @@ namespace KL_Firmware.Common
             for (var y = 0; y < 5; y++)
             {
                 rectsNew[x + y * 8] = new Rectangle(
-                    x * (rectSize + 2) + marginBetweenRequestRects,
-                    y * (rectSize + 2),
+                    x * (rectSize + _rectBorderSizeBku) + marginBetweenRequestRects,
+                    y * (rectSize + _rectBorderSizeBku),
                     CurrentRectSizeBku,
                     CurrentRectSizeBku);
 
                 innerRectsNew[x + y * 8] = new Rectangle(
-                    x * (rectSize + _rectBorderSize) + 6 + marginBetweenRequestRects,
-                    y * (rectSize + _rectBorderSize) + 6,
+                    x * (rectSize + _rectBorderSizeBku) + 6 + marginBetweenRequestRects,
+                    y * (rectSize + _rectBorderSizeBku) + 6,
                     CurrentInnerRectSizeBku,
                     CurrentInnerRectSizeBku);
                 
@@ -119,9 +119,9 @@ namespace KL_Firmware.Common
             // shrinking further.
             var rectSize = (int) Math.Round(Math.Max((width - 12) / 4.0, _minRectSizeKl));
 
-            if (rectSize * 2 + 4 > height) // число 4 - размер обрамления
+            if (rectSize * 2 + _rectBorderSizeKl > height)
             {
-                rectSize = (int) Math.Round(Math.Max((height - 4) / 2.0, _minRectSizeKl));
+                rectSize = (int) Math.Round(Math.Max((height - _rectBorderSizeKl) / 2.0, _minRectSizeKl));
             }
 
             var marginBetweenRequestRects = (width - rectSize * 4 - 12) / 2;
@@ -197,8 +197,7 @@ namespace KL_Firmware.Common
                 rectSize = (int) Math.Round(Math.Max((height - 9 * _rectBorderSize) / 10.0, _minRectSize));
             }
 
-            // _minRectSizeBku (25) is used here as the column count, which it happens to equal.
-            var marginBetweenRequestRects = (width - rectSize * _minRectSizeBku - 36) / 2;
+            var marginBetweenRequestRects = (width - rectSize * 25 - 36) / 2;
             if (marginBetweenRequestRects < 0)
             {
                 marginBetweenRequestRects = 0;

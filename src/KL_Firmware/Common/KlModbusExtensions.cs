@@ -1,5 +1,6 @@
 using static Common.Logger;
 using Enums;
+using KL_Firmware.Enums;
 using Modbus.Device;
 
 namespace KL_Firmware.Common
@@ -7,14 +8,12 @@ namespace KL_Firmware.Common
     public static class KlModbusExtensions
     {
         /// <summary>
-        /// Reads three registers starting at 31227: a raw value, then two second counts returned as
+        /// Reads three registers starting at PatchingDataStart: a raw value, then two second counts returned as
         /// TimeSpans. All three are null on any error.
         /// </summary>
         public static (ModbusError, int?, System.TimeSpan?, System.TimeSpan?) ReadPatchingTimeRemaining(this IModbusSerialMaster modbusMaster, byte klAddress)
         {
-            const ushort addressLast = 31227;
-            
-            var (registers, error) = modbusMaster.ReadRegisters(klAddress, addressLast, 3);
+            var (registers, error) = modbusMaster.ReadRegisters(klAddress, (ushort) FirmwareRegs.PatchingDataStart, 3);
 
             return (error,
                 error == ModbusError.None ? registers[0] : (int?) null,
@@ -23,12 +22,12 @@ namespace KL_Firmware.Common
         }
 
         /// <summary>
-        /// Writes 0x0001, 0x0000 to 0x1466. A failure is only logged and returned; the caller
+        /// Writes 0x0001, 0x0000 to the command register. A failure is only logged and returned; the caller
         /// decides what to do next.
         /// </summary>
         public static ModbusError ResetKl(this IModbusSerialMaster modbusSerialMaster, byte klAddress)
         {
-            var error = modbusSerialMaster.WriteRegisters(klAddress, 0x1466, new ushort[] {0x0001, 0x0000});
+            var error = modbusSerialMaster.WriteRegisters(klAddress, (ushort) MaRegs.COMMANDS, new ushort[] {0x0001, 0x0000});
 
             if (error != ModbusError.None)
             {

@@ -31,20 +31,19 @@ namespace KL_Firmware.Controls
         private const int WM_VSCROLL = 0x115;
         private const int SB_THUMBTRACK = 5;
         private const int SB_ENDSCROLL = 8;
-        private const int SB_LINEDOWN = 0;
-        private const int SB_LINEUP = 1;
+        private const int SB_LINEUP = 0;
+        private const int SB_LINEDOWN = 1;
 
         public void ScrollDown()
         {
             if (IsDisposed) return;
-            // wParam 1 is SB_LINEDOWN, and 0 is SB_LINEUP.
-            var msg = Message.Create(Handle, WM_VSCROLL, new IntPtr(1), IntPtr.Zero);
+            var msg = Message.Create(Handle, WM_VSCROLL, new IntPtr(SB_LINEDOWN), IntPtr.Zero);
             this.WndProc(ref msg);
         }
         public void ScrollUp()
         {
             if (IsDisposed) return;
-            var msg = Message.Create(Handle, WM_VSCROLL, new IntPtr(0), IntPtr.Zero);
+            var msg = Message.Create(Handle, WM_VSCROLL, new IntPtr(SB_LINEUP), IntPtr.Zero);
             this.WndProc(ref msg);
         }
         protected override void WndProc(ref Message m)

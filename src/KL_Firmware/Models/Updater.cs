@@ -95,7 +95,7 @@ namespace KL_Firmware.Models
                     (ushort[] regs, ModbusError error) = ModbusHelper.ReadRegisters(
                         modbus,
                         klAddress,
-                        31226,
+                        (ushort) FirmwareRegs.StateTableBku,
                         1,
                         false);
                     if (error == ModbusError.None)
@@ -110,7 +110,7 @@ namespace KL_Firmware.Models
                     var (regs1, error1) = ModbusHelper.ReadRegisters(
                         modbus,
                         klAddress,
-                        31100,
+                        (ushort) FirmwareRegs.StateTable,
                         64,
                         false);
                     var (regs2, error2) = ModbusHelper.ReadRegisters(
@@ -201,9 +201,9 @@ namespace KL_Firmware.Models
         public void StartUpdateCommand(bool isParallel)
         {
             MainLogger.Information("Команда старта прошивки");
-            // Register 30000 is the command register: 1 starts a sequential update, 2 a parallel
+            // The command register takes 1 to start a sequential update, 2 a parallel
             // one, and 3 stops.
-            ModbusHelper.WriteRegister(_modbus, Device.Address, 30000,
+            ModbusHelper.WriteRegister(_modbus, Device.Address, (ushort) FirmwareRegs.Command,
                 (ushort) (isParallel ? 2 : 1));
         }
 
@@ -214,7 +214,7 @@ namespace KL_Firmware.Models
         /// <returns></returns>
         public bool WriteFirmwareToUpdate(FirmwareToUpdate data)
         {
-            if (ModbusHelper.WriteRegisters(_modbus, Device.Address, 30135,
+            if (ModbusHelper.WriteRegisters(_modbus, Device.Address, (ushort) FirmwareRegs.PatchTable,
                 data.ToRaw()) == ModbusError.None)
             {
                 return true;
@@ -265,7 +265,7 @@ namespace KL_Firmware.Models
         public static void StopUpdateCommand(IModbusSerialMaster _modbus, byte klAddress)
         {
             MainLogger.Information("Команда остановки прошивки");
-            ModbusHelper.WriteRegister(_modbus, klAddress, 30000, 3);
+            ModbusHelper.WriteRegister(_modbus, klAddress, (ushort) FirmwareRegs.Command, 3);
         }
     }
 }
