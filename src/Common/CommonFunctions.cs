@@ -81,28 +81,28 @@ namespace Common
 
         public static IDevice FindDevice(IModbusSerialMaster mb, byte address)
         {
-            var res = ModbusHelper.ReadRegisters(mb, address, (ushort)Enums.KlRegs.TYPE, 2, true);
+            var typeResult = ModbusHelper.ReadRegisters(mb, address, (ushort)Enums.KlRegs.TYPE, 2, true);
             // The loader version is read before the type check; if it fails, 255 is passed to the
             // device constructors instead.
-            var res1 = ModbusHelper.ReadRegisters(mb, address, (ushort)FirmwareRegs.LoaderVersion, 1, true);
-            if (res.Item2 != Enums.ModbusError.None) return null;
+            var loaderResult = ModbusHelper.ReadRegisters(mb, address, (ushort)FirmwareRegs.LoaderVersion, 1, true);
+            if (typeResult.Item2 != Enums.ModbusError.None) return null;
 
             // Only the low byte of each type register is used; for example 0x1203 gives 0x03.
-            var firstByte = (byte)(res.Item1[0] & 0xff);
-            var secondByte = (byte)(res.Item1[1] & 0xff);
+            var type = (byte)(typeResult.Item1[0] & 0xff);
+            var version = (byte)(typeResult.Item1[1] & 0xff);
 
-            if (firstByte == Constants.KlAiType)
+            if (type == Constants.KlAiType)
             {
-                return new KL.Kl(res1.Item1 == null ? (byte)255 : (byte)(res1.Item1[0] & 0xff), address, firstByte, secondByte);
+                return new KL.Kl(loaderResult.Item1 == null ? (byte)255 : (byte)(loaderResult.Item1[0] & 0xff), address, type, version);
             }
 
-            if (firstByte == Constants.BkuType)
+            if (type == Constants.BkuType)
             {
-                return new Bku(res1.Item1 == null ? (byte)255 : (byte)(res1.Item1[0] & 0xff), address, firstByte, secondByte);
+                return new Bku(loaderResult.Item1 == null ? (byte)255 : (byte)(loaderResult.Item1[0] & 0xff), address, type, version);
             }
 
             // Unknown types are reported to the user and yield null, like a failed read.
-            MessageBox.Show($"Устройство с типом {firstByte} не поддерживается и не будет добавлено", "Неподдерживаемое устройство");
+            MessageBox.Show($"Устройство с типом {type} не поддерживается и не будет добавлено", "Неподдерживаемое устройство");
             return null;
         }
     }

@@ -82,7 +82,7 @@ namespace KL_Firmware
             for (int i = 0; i <= 9; i++)
             {
                 var state = StateDictionary.GetState(i, _type);
-                var p1 = new Label
+                var stateLabel = new Label
                 {
                     BackColor = state.Item2,
                     Location = new System.Drawing.Point(15, 228 + i * 20),
@@ -93,13 +93,13 @@ namespace KL_Firmware
                     Visible = true,
                 };
 
-                p1.Click += SelectLabel;
+                stateLabel.Click += SelectLabel;
 
-                toolTip1.SetToolTip(p1, state.Item1);
+                toolTip1.SetToolTip(stateLabel, state.Item1);
 
-                _leftLabels[i] = p1;
+                _leftLabels[i] = stateLabel;
 
-                Controls.Add(p1);
+                Controls.Add(stateLabel);
             }
 
             var patchStateLabel = new Label
@@ -122,7 +122,7 @@ namespace KL_Firmware
             {
                 var color = FirmwareStateDictionary.GetGraphicColor(states[i]);
                 var state = FirmwareStateDictionary.GetState(states[i]);
-                var p2 = new Label
+                var firmwareStateLabel = new Label
                 {
                     BackColor = color,
                     Location = new System.Drawing.Point(200, 228 + i * 20),
@@ -133,13 +133,13 @@ namespace KL_Firmware
                     Visible = true,
                 };
 
-                p2.Click += SelectLabel;
+                firmwareStateLabel.Click += SelectLabel;
 
-                toolTip1.SetToolTip(p2, state);
+                toolTip1.SetToolTip(firmwareStateLabel, state);
 
-                _rightLabels[i] = p2;
+                _rightLabels[i] = firmwareStateLabel;
 
-                Controls.Add(p2);
+                Controls.Add(firmwareStateLabel);
             }
 
             // Random.Next upper bound is exclusive, so indices fall in 0..Count-1; an empty enum

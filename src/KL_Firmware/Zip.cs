@@ -46,7 +46,7 @@ namespace KL_Firmware
 
         private string _pathToNewFolder;
         private readonly Dictionary<string, (string, string)> _filesInfo;
-        private readonly Dictionary<string, byte[]> _filesFirware;
+        private readonly Dictionary<string, byte[]> _filesFirmware;
 
         private string Filename { get; }
 
@@ -59,7 +59,7 @@ namespace KL_Firmware
             }
 
             _filesInfo = new Dictionary<string, (string, string)>();
-            _filesFirware = new Dictionary<string, byte[]>();
+            _filesFirmware = new Dictionary<string, byte[]>();
         }
 
         private int FindIndex(string name)
@@ -91,7 +91,7 @@ namespace KL_Firmware
 
         private List<byte> OpenBinFile(string name)
         {
-            long lenghtO = new FileInfo(name).Length;
+            long length = new FileInfo(name).Length;
 
             if (File.Exists(name))
             {
@@ -100,7 +100,7 @@ namespace KL_Firmware
 
                 using (BinaryReader b = new BinaryReader(File.Open(name, FileMode.Open)))
                 {
-                    byteList = new List<byte>(b.ReadBytes((int) lenghtO));
+                    byteList = new List<byte>(b.ReadBytes((int) length));
                 }
 
                 byte[] bytes = {byteList[byteList.Count - 2], byteList[byteList.Count - 1]};
@@ -148,7 +148,7 @@ namespace KL_Firmware
                         else
                         {
                             byte[] bytes = OpenBinFile(file)?.ToArray();
-                            _filesFirware.Add(device, bytes);
+                            _filesFirmware.Add(device, bytes);
                         }
                     }
                 }
@@ -180,7 +180,7 @@ namespace KL_Firmware
 
         public bool ContainsFirmware(string type)
         {
-            return _filesFirware.ContainsKey(type);
+            return _filesFirmware.ContainsKey(type);
         }
 
 
@@ -196,9 +196,9 @@ namespace KL_Firmware
 
         public byte[] GetFirmware(string type)
         {
-            if (_filesFirware.ContainsKey(type))
+            if (_filesFirmware.ContainsKey(type))
             {
-                return _filesFirware[type];
+                return _filesFirmware[type];
             }
 
             return null;

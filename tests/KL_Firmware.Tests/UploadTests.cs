@@ -98,7 +98,7 @@ namespace KL_Firmware.Tests
                 {
                     ErrorChoice = (state, message) =>
                     {
-                        choices.Add(state.MaState);
+                        choices.Add(state.MaType);
                         return choices.Count < 2 ? SendDialogResult.Retry : SendDialogResult.Ignore;
                     }
                 };

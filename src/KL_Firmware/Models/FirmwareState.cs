@@ -71,17 +71,17 @@ namespace KL_Firmware.Models
                 }
                 else if (i == raw.Count - 1)
                 {
-                    var ai = raw[i].GetHalfByte(Bit.HIGH);
-                    var ti = raw[i].GetHalfByte(Bit.LOW);
-                    KlLoaderState = ((FirmwareStateEnum) ti, (int) ai);
+                    var progress = raw[i].GetHalfByte(Bit.HIGH);
+                    var state = raw[i].GetHalfByte(Bit.LOW);
+                    KlLoaderState = ((FirmwareStateEnum) state, (int) progress);
                 }
                 else
                 {
-                    var ai = raw[i].GetHalfByte(Bit.HIGH);
-                    var ti = raw[i].GetHalfByte(Bit.LOW);
+                    var progress = raw[i].GetHalfByte(Bit.HIGH);
+                    var state = raw[i].GetHalfByte(Bit.LOW);
                     // The high nibble is progress and the low nibble is state; a repeated parse
                     // overwrites keys rather than adding new ones.
-                    MaStates[i] = ((FirmwareStateEnum) ti, (int) ai);
+                    MaStates[i] = ((FirmwareStateEnum) state, (int) progress);
                 }
             }
 

@@ -12,7 +12,7 @@ namespace KL_Firmware.Models
         public MaSendState(byte klAddress, string maType)
         {
             KlAddress = klAddress;
-            MaState = maType;
+            MaType = maType;
             // The base state field starts at Ready, so a new send is never treated as already
             // running or finished.
             _state = SendState.Ready;
@@ -20,6 +20,6 @@ namespace KL_Firmware.Models
 
         public byte KlAddress { get; }
 
-        public string MaState { get; }
+        public string MaType { get; }
     }
 }

@@ -262,10 +262,10 @@ namespace KL_Firmware.Models
         /// This method is static, so an update can be stopped with only a port and an address,
         /// without an Updater.
         /// </summary>
-        public static void StopUpdateCommand(IModbusSerialMaster _modbus, byte klAddress)
+        public static void StopUpdateCommand(IModbusSerialMaster modbus, byte klAddress)
         {
             MainLogger.Information("Команда остановки прошивки");
-            ModbusHelper.WriteRegister(_modbus, klAddress, (ushort) FirmwareRegs.Command, 3);
+            ModbusHelper.WriteRegister(modbus, klAddress, (ushort) FirmwareRegs.Command, 3);
         }
     }
 }

@@ -60,10 +60,10 @@ namespace KL_Firmware.Models
                 var versions = Updater.ReadFirmwareVersions(_modbus, kl.Address, FirmwareMode.KL);
                 foreach (var state in states)
                 {
-                    if (versions != null && GetVersion(versions, state.MaState) == (_zip.GetVersion(state.MaState), true))
+                    if (versions != null && GetVersion(versions, state.MaType) == (_zip.GetVersion(state.MaType), true))
                     {
                         state.State = SendState.AlreadySent;
-                        MainLogger.Information($"КЛ {kl.Address}: прошивка {state.MaState} версии {_zip.GetVersion(state.MaState)} уже загружена");
+                        MainLogger.Information($"КЛ {kl.Address}: прошивка {state.MaType} версии {_zip.GetVersion(state.MaType)} уже загружена");
                         OnProgress(state, 100, "уже загружена");
                         continue;
                     }
@@ -79,14 +79,14 @@ namespace KL_Firmware.Models
                 versions = Updater.ReadFirmwareVersions(_modbus, kl.Address, FirmwareMode.KL);
                 foreach (var state in states)
                 {
-                    var (version, isValid) = versions == null ? (-1, false) : GetVersion(versions, state.MaState);
-                    if (state.State == SendState.Ignored || version != _zip.GetVersion(state.MaState))
+                    var (version, isValid) = versions == null ? (-1, false) : GetVersion(versions, state.MaType);
+                    if (state.State == SendState.Ignored || version != _zip.GetVersion(state.MaType))
                     {
-                        AddError(errors, kl.Address, state.MaState);
+                        AddError(errors, kl.Address, state.MaType);
                     }
                     else if (!isValid)
                     {
-                        AddError(errorsCrc, kl.Address, state.MaState);
+                        AddError(errorsCrc, kl.Address, state.MaType);
                     }
                 }
             }
@@ -116,13 +116,13 @@ namespace KL_Firmware.Models
         /// </summary>
         private bool Send(MaSendState state)
         {
-            var image = _zip.GetFirmware(state.MaState);
-            var version = _zip.GetVersion(state.MaState);
+            var image = _zip.GetFirmware(state.MaType);
+            var version = _zip.GetVersion(state.MaType);
             var packets = (image.Length + PacketSize - 1) / PacketSize;
 
             state.State = SendState.SendingPreamble;
             OnProgress(state, 0, "отправка преамбулы");
-            var preamble = Bytes.TwoBytesToUshort(GetRawType(state.MaState), version)
+            var preamble = Bytes.TwoBytesToUshort(GetRawType(state.MaType), version)
                 .Combine(Bytes.IntToUshorts((uint) image.Length))
                 .Combine(Crc16.ComputeChecksum(Crc16Algorithm.Standard, image));
             while (_modbus.WriteRegisters(state.KlAddress, (ushort) FirmwareRegs.Preamble1, preamble) != ModbusError.None)
@@ -160,7 +160,7 @@ namespace KL_Firmware.Models
             }
 
             state.State = SendState.Success;
-            MainLogger.Information($"КЛ {state.KlAddress}: прошивка {state.MaState} версии {version} загружена");
+            MainLogger.Information($"КЛ {state.KlAddress}: прошивка {state.MaType} версии {version} загружена");
             OnProgress(state, 100, "загружена");
             return true;
         }
@@ -182,12 +182,12 @@ namespace KL_Firmware.Models
 
         private SendDialogResult OnError(MaSendState state, string message)
         {
-            var choice = ErrorChoice?.Invoke(state, $"КЛ {state.KlAddress}, {state.MaState}: {message}") ?? SendDialogResult.Cancel;
+            var choice = ErrorChoice?.Invoke(state, $"КЛ {state.KlAddress}, {state.MaType}: {message}") ?? SendDialogResult.Cancel;
             if (choice != SendDialogResult.Retry)
             {
                 var canceled = choice == SendDialogResult.Cancel;
                 state.State = canceled ? SendState.Canceled : SendState.Ignored;
-                MainLogger.Warning($"КЛ {state.KlAddress}: загрузка {state.MaState} {(canceled ? "отменена" : "пропущена")}");
+                MainLogger.Warning($"КЛ {state.KlAddress}: загрузка {state.MaType} {(canceled ? "отменена" : "пропущена")}");
                 OnProgress(state, 0, canceled ? "отменено" : "пропущено");
             }
 
@@ -196,8 +196,8 @@ namespace KL_Firmware.Models
 
         private void OnProgress(MaSendState state, float percent, string details, bool isPacket = false, int packetsLeft = 0)
         {
-            Progress?.Invoke(this, new UploadProgressEventArgs(state.State, percent, state.KlAddress, GetRawType(state.MaState),
-                $"КЛ {state.KlAddress}, {state.MaState}: {details}", isPacket).SetPacketsLeft(packetsLeft));
+            Progress?.Invoke(this, new UploadProgressEventArgs(state.State, percent, state.KlAddress, GetRawType(state.MaType),
+                $"КЛ {state.KlAddress}, {state.MaType}: {details}", isPacket).SetPacketsLeft(packetsLeft));
         }
     }
 }
