@@ -202,8 +202,7 @@ namespace Common
         {
             // Splits the value high word first. For example, 0x00010002 becomes {0x0001, 0x0002}.
             var (low, high) = ((ushort) value, (ushort) (value >> 16));
-            var result = new[] {high, low};
-            return result;
+            return new[] {high, low};
         }
 
         public static ushort[] Combine(this ushort value, ushort[] values)

@@ -340,11 +340,11 @@ namespace KL_Firmware
 
         private async Task StopAsync(IEnumerable<byte> addresses)
         {
-            var running = addresses.Where(_running.ContainsKey).Select(address => (address, _running[address])).ToList();
+            var running = addresses.Where(_running.ContainsKey).Select(address => (address, source: _running[address])).ToList();
             await Task.WhenAll(running.Select(pair => Task.Run(() =>
             {
                 Updater.StopUpdateCommand(_modbus, pair.address);
-                pair.Item2.Cancel();
+                pair.source.Cancel();
             })));
         }
 

@@ -105,15 +105,15 @@ namespace KL_Firmware.Common
                     
                     // The slave exception code is cast straight to ModbusError, so codes with no
                     // matching enum member give unnamed values.
-                    var error = (ModbusError) Enum.ToObject(typeof(ModbusError), ex.SlaveExceptionCode);
+                    var error = (ModbusError) ex.SlaveExceptionCode;
                     
                     ErrorCallback.Invoke(kl, new ModbusErrorEventArgs(error, kl));
 
                     MainLogger.Error(
-                        $"[ЗАПИСЬ][#{operationCounter}] Ошибка устройства с кодом {ex.SlaveExceptionCode} ({error.ToString()}) при записи значения [{Bytes.UshortToString(values)}] начиная с адреса {startAddress} для кл {kl}: {ex.Message}");
+                        $"[ЗАПИСЬ][#{operationCounter}] Ошибка устройства с кодом {ex.SlaveExceptionCode} ({error}) при записи значения [{Bytes.UshortToString(values)}] начиная с адреса {startAddress} для кл {kl}: {ex.Message}");
                     MainLogger.Error(ex.StackTrace);
 
-                    return (ModbusError) Enum.ToObject(typeof(ModbusError), ex.SlaveExceptionCode);
+                    return error;
                 }
                 catch (Exception ex)
                 {
@@ -192,14 +192,14 @@ namespace KL_Firmware.Common
                 {
                     Rx();
                     
-                    var error = (ModbusError) Enum.ToObject(typeof(ModbusError), ex.SlaveExceptionCode);
+                    var error = (ModbusError) ex.SlaveExceptionCode;
                     
                     ErrorCallback.Invoke(kl, new ModbusErrorEventArgs(error, kl));
                     
                     if (!suppressErrors)
                     {
                         MainLogger.Error(
-                            $"[ЧТЕНИЕ][#{operationCounter}] Ошибка устройства с кодом {ex.SlaveExceptionCode} ({error.ToString()}) при чтении {length * 2} байт с адреса {startAddress} для кл {kl}: {ex.Message}");
+                            $"[ЧТЕНИЕ][#{operationCounter}] Ошибка устройства с кодом {ex.SlaveExceptionCode} ({error}) при чтении {length * 2} байт с адреса {startAddress} для кл {kl}: {ex.Message}");
                     }
 
                     if (!suppressErrors)

@@ -40,7 +40,7 @@ namespace KL_Firmware.Controls
                 ProgressBarRenderer.DrawHorizontalChunks(g, clip);
             }
 
-            var percent = (int) ((double) Value / (double) Maximum * 100);
+            var percent = (int) ((double) Value / Maximum * 100);
             // Any text that is set replaces the percentage; setting it back to null shows the
             // percentage again.
             var str = _text ?? percent + "%";

@@ -56,7 +56,7 @@ namespace KL_Firmware.Models
                 // nibble, so progress is limited to 0..15.
                 var bkuProgress = raw[1].GetHalfByte(Bit.HIGH);
                 var bkuLoaderState = raw[1].GetHalfByte(Bit.LOW);
-                BkuLoaderState = ((FirmwareStateEnum) bkuLoaderState, (int) bkuProgress);
+                BkuLoaderState = ((FirmwareStateEnum) bkuLoaderState, bkuProgress);
                 return this;
             }
 
@@ -73,7 +73,7 @@ namespace KL_Firmware.Models
                 {
                     var progress = raw[i].GetHalfByte(Bit.HIGH);
                     var state = raw[i].GetHalfByte(Bit.LOW);
-                    KlLoaderState = ((FirmwareStateEnum) state, (int) progress);
+                    KlLoaderState = ((FirmwareStateEnum) state, progress);
                 }
                 else
                 {
@@ -81,7 +81,7 @@ namespace KL_Firmware.Models
                     var state = raw[i].GetHalfByte(Bit.LOW);
                     // The high nibble is progress and the low nibble is state; a repeated parse
                     // overwrites keys rather than adding new ones.
-                    MaStates[i] = ((FirmwareStateEnum) state, (int) progress);
+                    MaStates[i] = ((FirmwareStateEnum) state, progress);
                 }
             }
 

@@ -154,7 +154,7 @@ namespace KL_Firmware.Models
                 throw new NotImplementedException("Запуск прошивки не поддерживается для режима БКУ");
             }
 
-            var klAddress = ((Kl) Device).Address;
+            var klAddress = Device.Address;
             var source = (Kl) Device;
             var ftu = new FirmwareToUpdate(Mode);
 
