@@ -11,10 +11,10 @@ namespace Common
         /// With reverse (the default) each register gives its low byte first. For example, 0x1234
         /// becomes 34 12.
         /// </summary>
-        public static List<byte> GetBytes(this ushort[] KLState, bool reverse = true)
+        public static List<byte> GetBytes(this ushort[] registers, bool reverse = true)
         {
             var result = new List<byte>();
-            foreach (var t in KLState)
+            foreach (var t in registers)
             {
                 if (reverse)
                 {
@@ -40,10 +40,10 @@ namespace Common
         /// Produces four nibbles per register, from least significant up. For example, 0x1234
         /// becomes 4, 3, 2, 1.
         /// </summary>
-        public static List<byte> GetHalfBytes(ushort[] KLState)
+        public static List<byte> GetHalfBytes(ushort[] registers)
         {
             var result = new List<byte>();
-            foreach (var t in KLState)
+            foreach (var t in registers)
             {
                 result.Add((byte) (t & 0xFF & 0x0F));
                 result.Add((byte) ((t & 0xFF) >> 4));
@@ -86,11 +86,11 @@ namespace Common
             }
         }
 
-        public static List<bool> GetBits(ushort[] KLState)
+        public static List<bool> GetBits(ushort[] registers)
         {
             var bitList = new List<bool>();
 
-            foreach (var t in KLState)
+            foreach (var t in registers)
             {
                 for (var j = 0; j < 16; j++)
                 {
